@@ -85,7 +85,7 @@ namespace IxnoFen
         }
 
         // The non-scaled ("native") resolution - what the player wants the game on.
-        public static Size Native(Screen s)
+        public static Size Native(Screen s = null)
         {
             s = Scr(s);
             try

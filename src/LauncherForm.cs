@@ -190,8 +190,13 @@ namespace IxnoFen
 			if (!scene.MouseDown(e.Location))
 			{
 				// dead background drags the window
-				Native.ReleaseCapture();
-				Native.SendMessage(Handle, Native.WM_NCLBUTTONDOWN, (IntPtr)Native.HTCAPTION, IntPtr.Zero);
+				// user32 is Windows-only: elsewhere the click is simply ignored.
+				try
+				{
+					Native.ReleaseCapture();
+					Native.SendMessage(Handle, Native.WM_NCLBUTTONDOWN, (IntPtr)Native.HTCAPTION, IntPtr.Zero);
+				}
+				catch { }
 			}
 		}
 
@@ -274,7 +279,7 @@ namespace IxnoFen
 				}
 				else
 				{
-					installedExe = Path.Combine(Path.GetFullPath(dir), "IxnoFen Launcher.exe");
+					installedExe = Path.Combine(Path.GetFullPath(dir), Config.LauncherFileName);
 					installOk = true;
 				}
 			});

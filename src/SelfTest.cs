@@ -399,7 +399,7 @@ static class SelfTest {
               "full screen sizes include the monitor size");
         Check(borderless.Count == 1 && borderless[0] == DisplayInfo.Native(null), "borderless = monitor size");
         Check(windowed.Count >= 1 && windowed.Count <= 12, "window sizes");
-        Check(GameSettings.RegName == "PegasusLanguage", "language registry value is PegasusLanguage");
+        Check(GameSettings.LangValue == "PegasusLanguage", "language registry value is PegasusLanguage");
 
         CrashFieldsTest();
         CrashUploadTest();
