@@ -2,7 +2,7 @@ namespace IxnoFen
 {
     internal static class Config
     {
-        public const string BaseUrl = "https://ixnofen.example/launcher/";
+        public static readonly string BaseUrl = Env("IXNOFEN_BASE_URL", "https://ixnofen.example/launcher/");
 
         public const string ServerName = "IxnoFen";
         public const string ServerSubtitle = "Season 6/22 Union Remastered";
@@ -15,8 +15,8 @@ namespace IxnoFen
         public const string InstagramUrl = "https://www.instagram.com/ixnofencom/";
         public const string YoutubeUrl = "https://www.youtube.com/@ixnofencom";
 
-        public const string StatusHost = "ixnofen.example";
-        public const int StatusPort = 44405;
+        public static readonly string StatusHost = Env("IXNOFEN_STATUS_HOST", "ixnofen.example");
+        public static readonly int StatusPort = int.Parse(Env("IXNOFEN_STATUS_PORT", "44405"));
 
         public const string GameExe = "IxnoFen.exe";
         public const string DefaultInstallDir = @"C:\IxnoFen";
@@ -51,7 +51,7 @@ namespace IxnoFen
         public const int PackageNetRetries = 6;
         public const int DownloadRetries = 3;
 
-        public const string CrashReportUrl = "https://ixnofen.example/api/crashreport.php";
+        public static readonly string CrashReportUrl = Env("IXNOFEN_CRASH_URL", "https://ixnofen.example/api/crashreport.php");
         public const string CrashReportDir = "CrashReports";
         public const string CrashFileField = "file[]";
         /// <summary>
@@ -79,5 +79,12 @@ namespace IxnoFen
         /// </summary>
         public const int MinIntroMs = 3000;
         public const int FadeMs = 600;
+
+        // The server settings take an IXNOFEN_* environment variable when it is set, so the program
+        // can be pointed at other servers, such as the stubs on this machine.
+        private static string Env(string name, string value)
+        {
+            return System.Environment.GetEnvironmentVariable(name) ?? value;
+        }
     }
 }

@@ -53,7 +53,7 @@ class ServerProbe
         {
             using (var t = new System.Net.Sockets.TcpClient())
             {
-                var r = t.BeginConnect("login.game.example", 44405, null, null);
+                var r = t.BeginConnect(Config.StatusHost, Config.StatusPort, null, null);
                 // The connect attempt is abandoned after 4 s; disposing the client then closes the
                 // pending socket.
                 if (!r.AsyncWaitHandle.WaitOne(4000)) return false;

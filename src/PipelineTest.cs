@@ -83,7 +83,7 @@ namespace IxnoFen
             Installer.RegKey = TestRegKey;
 
             Log("IxnoFen pipeline test - launcher 1.4.0, exe " + Application.ExecutablePath);
-            Log("server https://game.example/launcher/, install dir " + dir);
+            Log("server " + Config.BaseUrl + ", install dir " + dir);
             try
             {
                 if (selfUpdateOnly) SelfUpdateTest(dir);
@@ -124,7 +124,7 @@ namespace IxnoFen
             string regPath = Installer.ReadInstallPath();
             Check(regPath != null && Installer.PathsEqual(regPath, dir), "HKCU\\" + TestRegKey + "\\InstallPath = " + regPath);
 
-            var realManifest = Manifest.Parse(Net.DownloadString("https://game.example/launcher/manifest.txt"));
+            var realManifest = Manifest.Parse(Net.DownloadString(Config.BaseUrl + Config.ManifestName));
             long realTotal = 0; foreach (var f in realManifest.Files) realTotal += f.Size;
             Log("manifest version " + realManifest.Version + ": " + realManifest.Files.Count + " files, " + Scene.Mb(realTotal) +
                 ", launcher sha1 " + realManifest.LauncherSha1 + ", warnings " + realManifest.Warnings.Count);
@@ -259,7 +259,7 @@ namespace IxnoFen
             {
                 // A path that does not exist on the server makes the package download fail, which
                 // forces the per-file path.
-                e.TestPackageUrl = "https://game.example/download/__launcher_test_missing_package__.zip";
+                e.TestPackageUrl = new Uri(new Uri(Config.BaseUrl), "/download/__launcher_test_missing_package__.zip").AbsoluteUri;
             }, null);
             Check(!r6.UsedPackage && r6.PackageResult.StartsWith("download failed"), "package failure detected, fell back: " + r6.PackageResult + " (http " + r6.PackageHttp + ")");
             Check(r6.Downloaded == 1 && Engine.DownloadedPaths()[0].Equals("IxnoFen.exe", StringComparison.OrdinalIgnoreCase),
@@ -366,7 +366,7 @@ namespace IxnoFen
             Log("== SELF-UPDATE TEST (dry run) ==");
             string exe = Application.ExecutablePath;
             string runSha = Hashing.Sha1File(exe, null);
-            var launcherManifest = Manifest.Parse(Net.DownloadString("https://game.example/launcher/manifest.txt"));
+            var launcherManifest = Manifest.Parse(Net.DownloadString(Config.BaseUrl + Config.ManifestName));
             Log("running exe sha1 " + runSha + ", manifest launcher sha1 " + launcherManifest.LauncherSha1);
             // This mode needs a build that is not the published one; otherwise no update would be
             // downloaded and the later checks would fail.

@@ -80,7 +80,7 @@ namespace IxnoFen
                 // Passing -1 for both sizes trims this process's working set while it waits on the
                 // game.
                 try { Native.SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); } catch { }
-                GameWatch.WaitAndReport("https://game.example/api/crashreport.php");
+                GameWatch.WaitAndReport(Config.CrashReportUrl);
             }
             return 0;
         }

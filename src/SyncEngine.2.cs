@@ -145,7 +145,7 @@ namespace IxnoFen
             Set(SyncPhase.Connecting, "st_connecting", null);
             lock (lk) st.Overall = 0.02;
             string manifestText;
-            try { manifestText = Net.DownloadString("https://updates.example/launcher/manifest.txt"); }
+            try { manifestText = Net.DownloadString(Config.BaseUrl + Config.ManifestName); }
             catch (Exception e)
             {
                 bool can = File.Exists(gameExe);
@@ -184,7 +184,7 @@ namespace IxnoFen
                     // Three attempts with 1 s and 2 s pauses between them.
                     for (int attempt = 1; attempt <= 3 && !ok; attempt++)
                     {
-                        ok = DownloadTo("https://updates.example/launcher/CallaTo.exe", newExe, lf, null);
+                        ok = DownloadTo(Config.BaseUrl + Config.LauncherDownloadName, newExe, lf, null);
                         if (!ok && attempt < 3) Thread.Sleep(1000 * attempt);
                     }
                     if (ok)
@@ -329,7 +329,7 @@ namespace IxnoFen
 
         private void RemoveOptional(Manifest m)
         {
-            string baseP = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string baseP = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             int removed = 0;
             foreach (var dp in m.OptionalDirs)
             {
@@ -597,7 +597,7 @@ namespace IxnoFen
 
         private int ExtractPackage(string zip, HashSet<string> wanted, out int skipped)
         {
-            string baseP = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string baseP = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             skipped = 0;
             Encoding enc = PickNameEncoding(zip, wanted);
             using (var z = ZipFile.Open(zip, ZipArchiveMode.Read, enc))
@@ -720,7 +720,7 @@ namespace IxnoFen
             {
                 string d = Path.GetDirectoryName(target);
                 if (!string.IsNullOrEmpty(d)) Directory.CreateDirectory(d);
-                if (!DownloadTo(Manifest.FileUrl("https://updates.example/launcher/", f.Path), part, f, act)) return false;
+                if (!DownloadTo(Manifest.FileUrl(Config.BaseUrl, f.Path), part, f, act)) return false;
                 if (File.Exists(target))
                 {
                     File.SetAttributes(target, FileAttributes.Normal);
