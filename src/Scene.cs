@@ -136,7 +136,7 @@ namespace IxnoFen
 
             var keys = new[] { "menu_site", "menu_register", "menu_ranking", "menu_donate", "menu_settings" };
             var icons = new[] { 0, 1, 2, 3, 4 };           // 0 глобус, 1 карточка, 2 кубок, 3 плюс, 4 шестерёнка
-            var urls = new[] { "https://ixnofen.com", "https://ixnofen.com", "https://ixnofen.com", "https://ixnofen.com", null };
+            var urls = new[] { Config.WebsiteUrl, Config.RegisterUrl, Config.RankingUrl, Config.DonateUrl, null };
             menu = new MenuItem[keys.Length];
             for (int i = 0; i < keys.Length; i++)
             {
@@ -156,8 +156,8 @@ namespace IxnoFen
                 FontPx = 26, Chevron = true,
                 OnClick = () => { if (Sync.NeedRetry && !Sync.Running) host.Retry(); else host.Play(); } };
 
-            var links = new[] { "https://www.facebook.com/profile.php?id=0000000000",
-                "https://www.instagram.com/ixnofencom/", "https://www.youtube.com/@ixnofencom" };
+            var links = new[] { Config.FacebookUrl,
+                Config.InstagramUrl, Config.YoutubeUrl };
             for (int i = 0; i < 3; i++)
             {
                 // A local copy per iteration, so each button opens its own link.
@@ -165,7 +165,7 @@ namespace IxnoFen
                 socialBtn[i] = new HotArea { B = new RectangleF(42 + i * 62, 494, 42, 42), OnClick = () => host.OpenUrl(u) };
             }
             discordBtn = new HotArea { B = new RectangleF(32, 640, 186, 30),
-                OnClick = () => host.OpenUrl("https://discord.gg/INVITE_CODE") };
+                OnClick = () => host.OpenUrl(Config.DiscordUrl) };
 
             // модалка настроек
             var P = SetPanel;
