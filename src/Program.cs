@@ -37,7 +37,7 @@ namespace IxnoFen
                 string rd = After(args, "--render-test") ?? Path.Combine(Installer.SelfDir, "render-test");
                 return RenderTest.Run(rd, Has(args, "--debug"));
             }
-            if (Has(args, "--crash-test")) return CrashTest.Run(After(args, "--crash-test"), After(args, "--url"), After(args, "--server-dir"), After(args, "--log"));
+            if (Has(args, "--crash-test")) return CrashTest.Run(After(args, "--dir"), After(args, "--url"), After(args, "--server-dir"), After(args, "--log"));
 
             L.Code = L.DetectDefault();
             // Uninstall runs before the mutex is taken, so it works even while a launcher is open.
