@@ -112,6 +112,9 @@ namespace IxnoFen
             {
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegKey))
                     k.SetValue(Config.RegistryValue, dir);
+                // A test key (PipelineTest) records only its InstallPath: the uninstall entry and
+                // the WER key belong to the real install.
+                if (RegKey == Config.RegistryKey)
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Config.UninstallKey))
                 {
                     k.SetValue("DisplayName", Config.ShortcutName);
@@ -131,7 +134,8 @@ namespace IxnoFen
             // The LocalDumps key is machine-wide, so an elevated child writes it; the answer
             // (declined, failed, ok) only goes to the log because dumps are optional.
             progress(0.8, "st_install_shortcuts");
-            CrashReporter.Log(dir, "WER LocalDumps: " + WerDumps.RequestRegister(exe, dir));
+            if (RegKey == Config.RegistryKey)
+                CrashReporter.Log(dir, "WER LocalDumps: " + WerDumps.RequestRegister(exe, dir));
             progress(1.0, "st_install_shortcuts");
             return null;
         }

@@ -7,8 +7,9 @@ using Xunit;
 
 namespace IxnoFen.Tests
 {
-    // Each test gets its own temp folder and points the installer at a test key; the uninstall
-    // entry always goes to Config.UninstallKey, so it is removed too.
+    // Each test gets its own temp folder and points the installer at a test key; a test that needs
+    // the uninstall entry installs under Config.RegistryKey (HOME is a scratch folder), so both
+    // keys are removed.
     public class InstallerTests : IDisposable
     {
         const string TestKey = @"Software\IxnoFen_InstallerTest";
@@ -23,6 +24,7 @@ namespace IxnoFen.Tests
         public void Dispose()
         {
             Registry.CurrentUser.DeleteSubKeyTree(TestKey, false);
+            Registry.CurrentUser.DeleteSubKeyTree(Config.RegistryKey, false);
             Registry.CurrentUser.DeleteSubKeyTree(Config.UninstallKey, false);
             Installer.RegKey = Config.RegistryKey;
             try { Directory.Delete(root, true); } catch { }
@@ -38,6 +40,7 @@ namespace IxnoFen.Tests
         {
             string dir = Path.Combine(root, "IxnoFen"), exe = Path.Combine(dir, Config.LauncherFileName);
             var keys = new List<string>();
+            Installer.RegKey = Config.RegistryKey;
             Assert.Null(InstallHere(dir, keys));
             Assert.Equal(new[] { "st_install_folder", "st_install_shortcuts" }, keys.Distinct());
             // Under the test runner the running exe is the runner's, and that is what gets copied.
@@ -66,6 +69,7 @@ namespace IxnoFen.Tests
         public void UninstallAfterYesRemovesKeysAndFiles()
         {
             string dir = Path.Combine(root, "IxnoFen");
+            Installer.RegKey = Config.RegistryKey;
             Assert.Null(InstallHere(dir));
             Installer.Uninstall(Installer.ReadInstallPath());
             Assert.Null(Installer.ReadInstallPath());

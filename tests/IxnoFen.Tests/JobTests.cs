@@ -189,13 +189,13 @@ namespace IxnoFen.Tests
                 p = Start(exe, "--pipeline-test \"" + Path.Combine(dir, "inst") + "\" --no-shortcuts --log \"" + log + "\"",
                     "http://127.0.0.1:" + port + "/launcher/");
                 Assert.True(p.WaitForExit(120000));
+                // The test key is recorded, but the real install's uninstall entry is not touched.
+                Assert.Null(Registry.CurrentUser.OpenSubKey(Config.UninstallKey));
             }
             finally
             {
                 foreach (Process q in new[] { stub, p }) try { q.Kill(); } catch { }
                 Registry.CurrentUser.DeleteSubKeyTree(PipelineTest.TestRegKey, false);
-                Registry.CurrentUser.DeleteSubKeyTree(Config.UninstallKey, false);
-                WerDumps.UnregisterElevated();
                 string swapped = Regex.Match(File.Exists(log) ? File.ReadAllText(log) : "", @"in-process swap: (.*)\r").Groups[1].Value;
                 // Mono names it mono-sgen; its command line names the swapped exe.
                 foreach (Process q in Process.GetProcesses())
