@@ -182,10 +182,10 @@ namespace IxnoFen
                     lf.Path = "CallaTo.exe"; lf.Size = m.LauncherSize; lf.Sha1 = m.LauncherSha1;
                     bool ok = false;
                     // Three attempts with 1 s and 2 s pauses between them.
-                    for (int attempt = 1; attempt <= 3 && !ok; attempt++)
+                    for (int attempt = 1; attempt <= 3 && !ok && !cancel; attempt++)
                     {
                         ok = DownloadTo(Config.BaseUrl + Config.LauncherDownloadName, newExe, lf, null);
-                        if (!ok && attempt < 3) Thread.Sleep(1000 * attempt);
+                        if (!ok && attempt < 3 && !cancel) Thread.Sleep(1000 * attempt);
                     }
                     if (ok)
                     {
@@ -695,10 +695,10 @@ namespace IxnoFen
                 // workers.
                 lock (lk) { if (queue.Count == 0 || cancel) return; f = queue.Dequeue(); }
                 bool ok = false;
-                for (int attempt = 1; attempt <= 3 && !ok; attempt++)
+                for (int attempt = 1; attempt <= 3 && !ok && !cancel; attempt++)
                 {
                     ok = DownloadFile(f);
-                    if (!ok && attempt < 3) Thread.Sleep(1000 * attempt);
+                    if (!ok && attempt < 3 && !cancel) Thread.Sleep(1000 * attempt);
                 }
                 lock (lk)
                 {
@@ -768,6 +768,7 @@ namespace IxnoFen
                     int n;
                     while ((n = stm.Read(buf, 0, buf.Length)) > 0)
                     {
+                        CheckCancel();
                         fs.Write(buf, 0, n);
                         sha.TransformBlock(buf, 0, n, null, 0);
                         got += n;

@@ -158,9 +158,9 @@ namespace IxnoFen.Tests
                                               && !l.Contains("crash upload: context fields"));
         }
 
-        // Job 14: `CallaTo.exe --pipeline-test` against a stub of its own that sends the package at
-        // 64 KB/s, so the run can stop it midway. Under Mono the restarted exe's MainModule is mono:
-        // that check fails and the restarted launcher is left running, so it is killed here.
+        // Job 14: `CallaTo.exe --pipeline-test` against a stub of its own that sends the package and
+        // files at 64 KB/s, so the run can stop it midway. Under Mono the restarted exe's MainModule
+        // is mono: that check fails and the restarted launcher is left running, so it is killed here.
         [Fact]
         public void PipelineTestPassesAgainstTheStub()
         {
@@ -175,17 +175,11 @@ namespace IxnoFen.Tests
                 rnd.NextBytes(b);
                 File.WriteAllBytes(Path.Combine(game, "Data", f + ".bmd"), b);
             }
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Process stub = Start(Path.Combine(Root, "stubs", "UpdateServer", "bin", "Release", "net48", "UpdateServer.exe"),
-                "--port " + port + " --game \"" + game + "\" --launcher \"" + exe + "\" --reports \"" + Path.Combine(dir, "reports") + "\" --rate 65536", null);
+            int port;
+            Process stub = StartStub("--game \"" + game + "\" --launcher \"" + exe + "\" --reports \"" + Path.Combine(dir, "reports") + "\" --rate 65536", out port);
             Process p = null;
             try
             {
-                for (int i = 0; i < 100; i++)
-                    try { new TcpClient("127.0.0.1", port).Close(); break; } catch { Thread.Sleep(100); }
                 p = Start(exe, "--pipeline-test \"" + Path.Combine(dir, "inst") + "\" --no-shortcuts --log \"" + log + "\"",
                     "http://127.0.0.1:" + port + "/launcher/");
                 Assert.True(p.WaitForExit(120000));
@@ -204,6 +198,19 @@ namespace IxnoFen.Tests
             string[] lines = File.ReadAllLines(log);
             Assert.Contains(lines, l => l.Contains("PASS  resumed from offset"));
             Assert.DoesNotContain(lines, l => l.Contains("FAIL  ") && !l.Contains("FAIL  swap: restarted exe detected"));
+        }
+
+        // A stub update server of a test's own on a free loopback port, returned once it answers.
+        internal static Process StartStub(string args, out int port)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Process stub = Start(Path.Combine(Root, "stubs", "UpdateServer", "bin", "Release", "net48", "UpdateServer.exe"), "--port " + port + " " + args, null);
+            for (int i = 0; i < 100; i++)
+                try { new TcpClient("127.0.0.1", port).Close(); break; } catch { Thread.Sleep(100); }
+            return stub;
         }
 
         // Its output is read and dropped: the log file holds the run.

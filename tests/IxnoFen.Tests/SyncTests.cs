@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -77,14 +78,20 @@ namespace IxnoFen.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            Assert.Equal("Offline st_offline_fail False, Offline st_offline_ok True", InDomain(port, OfflineRuns));
+        }
+
+        // Runs a callback in a new domain whose IXNOFEN_BASE_URL names the port; returns its result.
+        object InDomain(int port, CrossAppDomainDelegate run)
+        {
             string was = Environment.GetEnvironmentVariable("IXNOFEN_BASE_URL");
             Environment.SetEnvironmentVariable("IXNOFEN_BASE_URL", "http://127.0.0.1:" + port + "/launcher/");
-            AppDomain d = AppDomain.CreateDomain("offline", null, AppDomain.CurrentDomain.SetupInformation);
+            AppDomain d = AppDomain.CreateDomain("stub " + port, null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 d.SetData("dir", root);
-                d.DoCallBack(OfflineRuns);
-                Assert.Equal("Offline st_offline_fail False, Offline st_offline_ok True", d.GetData("result"));
+                d.DoCallBack(run);
+                return d.GetData("result");
             }
             finally
             {
@@ -101,6 +108,33 @@ namespace IxnoFen.Tests
             File.WriteAllText(Path.Combine(dir, Config.GameExe), "game");
             SyncSnapshot b = Run(Engine(dir));
             AppDomain.CurrentDomain.SetData("result", string.Join(", ", new[] { a, b }.Select(s => s.Phase + " " + s.StatusKey + " " + s.CanPlay)));
+        }
+
+        // A stub of its own sends the files at 8 KB/s, so the game's 64 KB takes 8 s: a cancel while
+        // it downloads ends the run at once, as cancelled.
+        [Fact]
+        public void ACancelStopsAFileDownloadMidway()
+        {
+            string game = Path.Combine(root, "game");
+            Directory.CreateDirectory(game);
+            File.WriteAllBytes(Path.Combine(game, Config.GameExe), new byte[65536]);
+            int port;
+            Process stub = JobTests.StartStub("--game \"" + game + "\" --rate 8192", out port);
+            try { Assert.Equal("Failed st_cancelled True", InDomain(port, CancelledRun)); }
+            finally { stub.Kill(); }
+        }
+
+        static void CancelledRun()
+        {
+            SyncEngine e = Engine(Path.Combine((string)AppDomain.CurrentDomain.GetData("dir"), "inst"));
+            e.TestStripPackage = true;
+            e.Start(false);
+            while (e.Running && e.Snapshot().BytesDone == 0) Thread.Sleep(50);
+            var sw = Stopwatch.StartNew();
+            e.Cancel();
+            SyncSnapshot s;
+            while ((s = e.Snapshot()).Running) Thread.Sleep(50);
+            AppDomain.CurrentDomain.SetData("result", s.Phase + " " + s.StatusKey + " " + (sw.Elapsed.TotalSeconds < 2));
         }
 
         [Fact]
