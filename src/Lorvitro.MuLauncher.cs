@@ -414,7 +414,7 @@ class Dropdown : Widget
         if (!r.Contains(p.X, p.Y)) return -1;
         // Subtracts the 3 px top padding before dividing by ItemH; a point in that padding, or in
         // the 3 px bottom padding past the last row, gives an index outside 0..n-1 and returns -1.
-        int i = (int)((p.Y - r.Y - 3) / ItemH);
+        int i = (int)Math.Floor((p.Y - r.Y - 3) / ItemH);
         int n = Items().Length;
         return i < 0 || i >= n ? -1 : i;
     }

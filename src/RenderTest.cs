@@ -215,9 +215,11 @@ namespace IxnoFen
             var pc = New(host, LauncherMode.Launcher, 17);
             pc.Sync = Fake(SyncPhase.Package, "st_downloading_package", 0.12);
             pc.Sync.FilesTotal = 0;
+            pc.Sync.FilesDone = 0;
             pc.Sync.CurrentFile = "MU-RING-5.2.zip";
             pc.Sync.BytesTotal = 598375772L;
             pc.Sync.BytesDone = 71805092L;
+            pc.Sync.Eta = (pc.Sync.BytesTotal - pc.Sync.BytesDone) / pc.Sync.Speed;
             Step(pc, 1.0);
             pc.Fx.Bolts.Clear();
             Save(pc, "17_intro_package_eng.png");
