@@ -203,14 +203,21 @@ namespace IxnoFen.Tests
         // A stub update server of a test's own on a free loopback port, returned once it answers.
         internal static Process StartStub(string args, out int port)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            port = FreePort();
             Process stub = Start(Path.Combine(Root, "stubs", "UpdateServer", "bin", "Release", "net48", "UpdateServer.exe"), "--port " + port + " " + args, null);
             for (int i = 0; i < 100; i++)
                 try { new TcpClient("127.0.0.1", port).Close(); break; } catch { Thread.Sleep(100); }
             return stub;
+        }
+
+        // A loopback port that was free a moment ago.
+        internal static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         // Its output is read and dropped: the log file holds the run.

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -74,10 +72,7 @@ namespace IxnoFen.Tests
         [Fact]
         public void AnUnreachableManifestGivesOfflineAndPlayOnlyWithTheGame()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = JobTests.FreePort();
             Assert.Equal("Offline st_offline_fail False, Offline st_offline_ok True", InDomain(port, OfflineRuns));
         }
 
