@@ -87,7 +87,7 @@ namespace IxnoFen
 
             if (mode == "client")
             {
-                string reports = Path.Combine(game, "CrashReports");
+                string reports = Path.Combine(game, Config.CrashReportDir);
                 Directory.CreateDirectory(reports);
                 DateTime now = DateTime.Now;
                 // The stem is named to the second, so two client crashes in the same second
@@ -142,7 +142,7 @@ namespace IxnoFen
             return fails == 0 ? 0 : 1;
         }
 
-        static string Sent(string dir) { return Path.Combine(dir, "CrashReports", "sent"); }
+        static string Sent(string dir) { return Path.Combine(dir, Config.CrashReportDir, "sent"); }
         static string[] SentReports(string dir)
         {
             if (!Directory.Exists(Sent(dir))) return new string[0];
@@ -160,7 +160,7 @@ namespace IxnoFen
         }
         static Process StartGame(string dir, string code, string mode)
         {
-            return Process.Start(new ProcessStartInfo(Path.Combine(dir, "IxnoFen.exe"),
+            return Process.Start(new ProcessStartInfo(Path.Combine(dir, Config.GameExe),
                 "--fake-crash " + code + " " + mode) { WorkingDirectory = dir, UseShellExecute = true });
         }
         // Run a fake crash the way the launcher's game launch does it, and return the number of
@@ -170,7 +170,7 @@ namespace IxnoFen
             Process g = StartGame(dir, code, mode);
             // Must be called before the kill, so GameWatch holds the process handle and start time
             // while the game is still running.
-            GameWatch.Begin(g, dir, Path.Combine(dir, "IxnoFen.exe"), "crash-test");
+            GameWatch.Begin(g, dir, Path.Combine(dir, Config.GameExe), "crash-test");
             if (killAfterMs > 0)
             {
                 Thread.Sleep(killAfterMs);
@@ -203,7 +203,7 @@ namespace IxnoFen
 
             // The game: a copy of this exe under the client's name, with its config files.
             Directory.CreateDirectory(dir);
-            File.Copy(Application.ExecutablePath, Path.Combine(dir, "IxnoFen.exe"), true);
+            File.Copy(Application.ExecutablePath, Path.Combine(dir, Config.GameExe), true);
             File.WriteAllText(Path.Combine(dir, "config.ini"),
                 "[Graphics]\r\nPreset=2\r\nRealistic=0\r\nFpsLimit=120\r\n");
             File.WriteAllText(Path.Combine(dir, "QeffectsGL.ini"),
@@ -225,7 +225,7 @@ namespace IxnoFen
             Check(n == 1 && aText != null, "A: one report uploaded (" + n + ")");
             Check(aText.Contains("source: launcher") && aText.Contains("exit_code: 0xC0000374")
                   && aText.Contains("Exception: C0000374 (heap corruption)"), "A: launcher report with the exit code");
-            Check(aText.Contains("Exe timestamp: " + CrashCapture.PeStamp(Path.Combine(dir, "IxnoFen.exe")))
+            Check(aText.Contains("Exe timestamp: " + CrashCapture.PeStamp(Path.Combine(dir, Config.GameExe)))
                   && aText.Contains("launcher: 1.4.0"), "A: client build + launcher version");
             // Only the leading "0" of the seconds is matched, since the game ran for about 1.5 s.
             Check(aText.Contains("played_s: ") && aText.Contains("Played: 0h 00m 0"), "A: time played");
@@ -314,7 +314,7 @@ namespace IxnoFen
             a = SentReports(dir);
             n = CrashReporter.UploadAll(dir, "crash-test", url, dl);
             Check(n == 0 && !File.Exists(fullDump)
-                  && File.Exists(Path.Combine(dir, "CrashReports", "skipped", Path.GetFileName(fullDump))),
+                  && File.Exists(Path.Combine(dir, Config.CrashReportDir, "skipped", Path.GetFileName(fullDump))),
                   "F: root dump skipped, no second report (" + n + ")");
             // And no uploaded report holds an account or password.
             foreach (string f in SentReports(dir))

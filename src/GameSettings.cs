@@ -36,7 +36,7 @@ namespace IxnoFen
         public const int ModeWindowed = 1;
         public const int ModeBorderless = 2;
 
-        private const string CfgKey = @"SOFTWARE\Webzen\Mu\Config";
+        private const string CfgKey = Config.GameConfigKey;
 
         public static readonly string[] ModeKeys = { "dm_fullscreen", "dm_windowed", "dm_borderless" };
 

@@ -290,7 +290,7 @@ namespace IxnoFen
 		public void Play()
 		{
 			string dir = scene.InstallDir;
-			string exe = Path.Combine(dir, "IxnoFen.exe");
+			string exe = Path.Combine(dir, Config.GameExe);
 			if (scene.Settings.Lite)
 				GameSettings.EnforceLite(dir);
 			try

@@ -82,7 +82,7 @@ namespace IxnoFen
             // key.
             Installer.RegKey = TestRegKey;
 
-            Log("IxnoFen pipeline test - launcher 1.4.0, exe " + Application.ExecutablePath);
+            Log("IxnoFen pipeline test - launcher " + Config.LauncherVersion + ", exe " + Application.ExecutablePath);
             Log("server " + Config.BaseUrl + ", install dir " + dir);
             try
             {
@@ -101,12 +101,12 @@ namespace IxnoFen
         // ------------------------------------------------------------------ main flow
         static void FullTest(string dir, bool noShortcuts)
         {
-            var selfExe = Path.Combine(dir, "CallaTo.exe");
-            var zip = Path.Combine(dir, "IxnoFen-package.zip.part");
+            var selfExe = Path.Combine(dir, Config.LauncherFileName);
+            var zip = Path.Combine(dir, Config.PackagePartName);
             // Strips only the last extension, giving the plain .zip path, so the checks cover both
             // the partial and the finished archive.
-            var zipData = Path.Combine(dir, Path.GetFileNameWithoutExtension("IxnoFen-package.zip.part"));
-            var game = Path.Combine(dir, "IxnoFen.exe");
+            var zipData = Path.Combine(dir, Path.GetFileNameWithoutExtension(Config.PackagePartName));
+            var game = Path.Combine(dir, Config.GameExe);
 
             Log("== STEP 1: install ==");
             var sw = Stopwatch.StartNew();
@@ -179,7 +179,7 @@ namespace IxnoFen
                 if (fi.Length != f.Size) { wrongSize++; if (wrongSize <= 5) Log("  wrong size: " + f.Path); }
             }
             Check(missing == 0 && wrongSize == 0, "every manifest file present with the right size (missing " + missing + ", wrong size " + wrongSize + ")");
-            Check(File.Exists(Path.Combine(dir, "launcher.cache")), "launcher.cache written");
+            Check(File.Exists(Path.Combine(dir, Config.CacheFileName)), "launcher.cache written");
             var leftoverParts = Directory.GetFiles(dir, "*.part", SearchOption.AllDirectories);
             Check(leftoverParts.Length == 0, "no leftover .part files (" + leftoverParts.Length + ")");
 
@@ -195,7 +195,7 @@ namespace IxnoFen
             Log("== STEP 5: corrupt 2 files + delete 1, then sync ==");
             var damageable = new List<ManifestFile>();
             foreach (var f in realManifest.Files)
-                if (f.Size >= 64 && !f.Path.Equals("IxnoFen.exe", StringComparison.OrdinalIgnoreCase)) damageable.Add(f);
+                if (f.Size >= 64 && !f.Path.Equals(Config.GameExe, StringComparison.OrdinalIgnoreCase)) damageable.Add(f);
             // A fixed seed picks the same three files on every run against the same manifest, so
             // failures can be reproduced.
             var rng = new Random(1234);
@@ -392,7 +392,7 @@ namespace IxnoFen
             // parallel runs do not collide.
             string selfDir = Path.Combine(Path.GetTempPath(), "ixnofen swap test " + Guid.NewGuid().ToString("N").Substring(0, 6));
             Directory.CreateDirectory(selfDir);
-            string target = Path.Combine(selfDir, "CallaTo.exe");
+            string target = Path.Combine(selfDir, Config.LauncherFileName);
             string nf = target + ".new";
             try
             {

@@ -1022,11 +1022,11 @@ namespace IxnoFen
                     g.FillPath(gb, gp);
                 }
             }
-            var title = TextFx.Get("IxnoFen".ToUpper(CultureInfo.InvariantCulture), F.Disp, FontStyle.Bold, 24, 3.5f);
+            var title = TextFx.Get(Config.ServerName.ToUpper(CultureInfo.InvariantCulture), F.Disp, FontStyle.Bold, 24, 3.5f);
             float tx = 280, ty = 34;
             TextFx.Draw(g, title, tx, ty, Color.White, Color.FromArgb(186, 170, 172), Color.FromArgb(110, 200, 16, 28), 3f, 0.7f);
 
-            string badge = "Season 6/22 Union Remastered".ToUpper(CultureInfo.InvariantCulture);
+            string badge = Config.ServerSubtitle.ToUpper(CultureInfo.InvariantCulture);
             float bw = Gfx.TextW(g, badge, F.Semi10) + 16;
             var br0 = new RectangleF(tx + title.Width + 10, ty - 9, bw, 19);
             using (var bp = Gfx.Round(br0, 3))
@@ -1141,7 +1141,7 @@ namespace IxnoFen
                 : "";
             Gfx.Text(g, files, F.Ui10, Color.FromArgb(170, 150, 152), 742, 672, 2, 0.5f);
             Gfx.Text(g, L.Get("set_language").ToUpper(L.Culture), F.Semi10, lbl, 762, 607, 0, 0f);
-            Gfx.Text(g, "v1.4.0", F.Ui10, Color.FromArgb(120, 104, 106), 762, 672, 0, 0f);
+            Gfx.Text(g, "v" + Config.LauncherVersion, F.Ui10, Color.FromArgb(120, 104, 106), 762, 672, 0, 0f);
         }
 
         // тонкая полоса прогресса с бегущим бликом
@@ -1230,7 +1230,7 @@ namespace IxnoFen
             setClose.Paint(g, this);
             Gfx.CenterLine(g, P.X + 30, P.Right - 30, P.Y + 380, Color.FromArgb(120, 190, 60, 66), 1f);
             Gfx.Text(g, L.Get("set_note"), F.Ui10, hint, P.X + P.Width / 2f, P.Y + 396, 1, 0.4f);
-            Gfx.Text(g, "CallaTo v1.4.0", F.Ui10, Color.FromArgb(112, 98, 100), P.X + P.Width / 2f, P.Y + 414, 1, 0.4f);
+            Gfx.Text(g, "CallaTo v" + Config.LauncherVersion, F.Ui10, Color.FromArgb(112, 98, 100), P.X + P.Width / 2f, P.Y + 414, 1, 0.4f);
         }
     }
 }

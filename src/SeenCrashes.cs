@@ -12,7 +12,7 @@ namespace IxnoFen
         private readonly HashSet<string> ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly List<long[]> pids = new List<long[]>();   // [pid, startTimeSec]
 
-        private static string FilePath(string dir) { return Path.Combine(dir, "wer-seen.dat"); }
+        private static string FilePath(string dir) { return Path.Combine(dir, Config.CrashSeenFile); }
 
         /// <summary>
         /// An unreadable or missing file gives an empty set, so every crash then counts as unseen.

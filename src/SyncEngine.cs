@@ -139,7 +139,7 @@ namespace IxnoFen
             // Clears every result field so a snapshot never mixes values from the previous run.
             lock (lk) { st.CanPlay = false; st.NeedRetry = false; st.Overall = 0; st.FileProgress = 0; st.TotalProgress = 0; st.FilesDone = st.FilesTotal = 0; st.BytesDone = st.BytesTotal = 0; st.Speed = 0; st.Eta = -1; st.CurrentFile = ""; st.Downloaded = 0; st.Hashed = 0; st.FailedCount = 0; st.SelfUpdateResult = ""; st.UsedPackage = false; st.PackageResult = ""; st.PackageResumeOffset = -1; st.Extracted = 0; st.PackageHttp = ""; st.ManifestVersion = ""; st.LiteRemoved = 0; cancel = false; downloadedPaths.Clear(); }
 
-            string gameExe = Path.Combine(dir, "IxnoFen.exe");
+            string gameExe = Path.Combine(dir, Config.GameExe);
             bool gameRunning = IsGameRunning(gameExe) || IsGameRunning(Path.Combine(dir, "Pegasus.exe"));
 
             Set(SyncPhase.Connecting, "st_connecting", null);
@@ -179,13 +179,13 @@ namespace IxnoFen
                     Set(SyncPhase.SelfUpdate, "st_update_launcher", null);
                     string newExe = selfPath + ".new";
                     ManifestFile lf = new ManifestFile();
-                    lf.Path = "CallaTo.exe"; lf.Size = m.LauncherSize; lf.Sha1 = m.LauncherSha1;
+                    lf.Path = Config.LauncherDownloadName; lf.Size = m.LauncherSize; lf.Sha1 = m.LauncherSha1;
                     bool ok = false;
                     // Three attempts with 1 s and 2 s pauses between them.
-                    for (int attempt = 1; attempt <= 3 && !ok && !cancel; attempt++)
+                    for (int attempt = 1; attempt <= Config.DownloadRetries && !ok && !cancel; attempt++)
                     {
                         ok = DownloadTo(Config.BaseUrl + Config.LauncherDownloadName, newExe, lf, null);
-                        if (!ok && attempt < 3 && !cancel) Thread.Sleep(1000 * attempt);
+                        if (!ok && attempt < Config.DownloadRetries && !cancel) Thread.Sleep(1000 * attempt);
                     }
                     if (ok)
                     {
@@ -213,7 +213,7 @@ namespace IxnoFen
                 string fname = Path.GetFileName(f.Path);
                 // Only the root-level launcher exe and cache are excluded; files of the same name
                 // in subfolders are still synced.
-                if (f.Path.IndexOf('\\') < 0 && (string.Equals(fname, "CallaTo.exe", StringComparison.OrdinalIgnoreCase) || string.Equals(fname, "launcher.cache", StringComparison.OrdinalIgnoreCase))) continue;
+                if (f.Path.IndexOf('\\') < 0 && (string.Equals(fname, Config.LauncherFileName, StringComparison.OrdinalIgnoreCase) || string.Equals(fname, Config.CacheFileName, StringComparison.OrdinalIgnoreCase))) continue;
                 if (lite && m.IsOptional(f.Path)) continue;
                 files.Add(f);
             }
@@ -222,7 +222,7 @@ namespace IxnoFen
             // running.
             if (lite && m.OptionalDirs.Count > 0 && !gameRunning) RemoveOptional(m);
 
-            string cachePath = Path.Combine(dir, "launcher.cache");
+            string cachePath = Path.Combine(dir, Config.CacheFileName);
             if (m.PackageUrl != null && !gameRunning) PackageStage(m, files, gameExe);
             else lock (lk) st.PackageResult = "no package line in the manifest";
 
@@ -288,7 +288,7 @@ namespace IxnoFen
                 lock (lk)
                 {
                     st.Phase = SyncPhase.Done; st.GameInstalled = File.Exists(gameExe); st.CanPlay = false; st.NeedRetry = true;
-                    st.StatusKey = "st_game_running"; st.StatusArg = "IxnoFen.exe";
+                    st.StatusKey = "st_game_running"; st.StatusArg = Config.GameExe;
                 }
                 return;
             }
@@ -304,7 +304,7 @@ namespace IxnoFen
             }
 
             // Up to 6 parallel downloads. need is non-empty here, so at least one worker starts.
-            int workers = Math.Min(6, need.Count);
+            int workers = Math.Min(Config.ParallelDownloads, need.Count);
             var ts = new Thread[workers];
             for (int i = 0; i < workers; i++) { ts[i] = new Thread(Worker); ts[i].IsBackground = true; ts[i].Name = "IxnoFen download " + i; ts[i].Start(); }
             for (int i = 0; i < workers; i++) ts[i].Join();
@@ -367,13 +367,13 @@ namespace IxnoFen
             // The package is only worth fetching when the game exe is absent or more than 40% of
             // the bytes are missing. With 1000 MB in total and 400 MB missing it is skipped; with
             // 401 MB missing it is used.
-            if (fresh && missing <= total * 0.4) { Note("not needed (" + Scene.Mb(missing) + " of " + Scene.Mb(total) + " missing)"); return; }
+            if (fresh && missing <= total * Config.PackageThreshold) { Note("not needed (" + Scene.Mb(missing) + " of " + Scene.Mb(total) + " missing)"); return; }
 
-            string part = Path.Combine(dir, "IxnoFen-package.zip.part");
+            string part = Path.Combine(dir, Config.PackagePartName);
             string idPath = part + ".id";
             // GetFileNameWithoutExtension strips only ".part", so the finished zip sits next to
             // the partial file under the .zip name.
-            string root = Path.Combine(dir, Path.GetFileNameWithoutExtension("IxnoFen-package.zip.part"));
+            string root = Path.Combine(dir, Path.GetFileNameWithoutExtension(Config.PackagePartName));
             try
             {
                 // The .id file ties a partial or finished zip to one package hash. When the
@@ -477,7 +477,7 @@ namespace IxnoFen
                         catch (Exception e)
                         {
                             fails++;
-                            if (fails > 6) { why = "network: " + e.Message; return false; }
+                            if (fails > Config.PackageNetRetries) { why = "network: " + e.Message; return false; }
                             // Network failures back off 1.5 s, 3 s, 4.5 s and so on, capped at 10
                             // s. The seventh failure gives up and falls back to per-file sync.
                             Thread.Sleep(Math.Min(10000, 1500 * fails));
@@ -626,7 +626,7 @@ namespace IxnoFen
                     if (rel == null) continue;
                     // The launcher exe and its cache at the install root are never overwritten
                     // from the package, matching the filter on the manifest list.
-                    if (rel.IndexOf('\\') < 0 && (string.Equals(rel, "CallaTo.exe", StringComparison.OrdinalIgnoreCase) || string.Equals(rel, "launcher.cache", StringComparison.OrdinalIgnoreCase))) continue;
+                    if (rel.IndexOf('\\') < 0 && (string.Equals(rel, Config.LauncherFileName, StringComparison.OrdinalIgnoreCase) || string.Equals(rel, Config.CacheFileName, StringComparison.OrdinalIgnoreCase))) continue;
                     string target = Path.GetFullPath(Path.Combine(dir, rel));
                     // Entries that would resolve outside the install folder are skipped.
                     if (!target.StartsWith(baseP, StringComparison.OrdinalIgnoreCase)) continue;
@@ -676,7 +676,7 @@ namespace IxnoFen
                 st.FilesDone = st.FilesTotal; st.BytesDone = st.BytesTotal; st.Speed = 0; st.Eta = -1; st.CurrentFile = "";
                 st.GameInstalled = can; st.CanPlay = can; st.NeedRetry = !can;
                 st.StatusKey = can ? "st_ready" : "st_game_missing";
-                st.StatusArg = "IxnoFen.exe";
+                st.StatusArg = Config.GameExe;
             }
         }
 
@@ -695,10 +695,10 @@ namespace IxnoFen
                 // workers.
                 lock (lk) { if (queue.Count == 0 || cancel) return; f = queue.Dequeue(); }
                 bool ok = false;
-                for (int attempt = 1; attempt <= 3 && !ok && !cancel; attempt++)
+                for (int attempt = 1; attempt <= Config.DownloadRetries && !ok && !cancel; attempt++)
                 {
                     ok = DownloadFile(f);
-                    if (!ok && attempt < 3 && !cancel) Thread.Sleep(1000 * attempt);
+                    if (!ok && attempt < Config.DownloadRetries && !cancel) Thread.Sleep(1000 * attempt);
                 }
                 lock (lk)
                 {

@@ -56,14 +56,14 @@ class SyncSnapshot {
 /// redirect limit.
 /// </summary>
 static class Net {
-    public static string UserAgent { get { return "CallaTo/1.4.0"; } }
+    public static string UserAgent { get { return "CallaTo/" + Config.LauncherVersion; } }
 
     public static HttpWebRequest Create(string url) {
         HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
         // 30 s for the connect/response and also for each stream read, so a stalled download fails
         // and does not hang forever.
-        r.Timeout = 30000;
-        r.ReadWriteTimeout = 30000;
+        r.Timeout = Config.TimeoutMs;
+        r.ReadWriteTimeout = Config.TimeoutMs;
         r.UserAgent = UserAgent;
         r.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
         r.KeepAlive = true;

@@ -8,7 +8,7 @@ namespace IxnoFen
     internal static class WerDumps
     {
         public static readonly string KeyPath =
-            @"SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps\IxnoFen.exe";
+            Config.WerLocalDumpsKey + @"\" + Config.GameExe;
 
         private static RegistryKey Hklm()
         {
@@ -18,16 +18,16 @@ namespace IxnoFen
                 Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
         }
 
-        public static string DumpFolder(string installDir) { return Path.Combine(Path.GetFullPath(installDir), "CrashReports"); }
+        public static string DumpFolder(string installDir) { return Path.Combine(Path.GetFullPath(installDir), Config.CrashReportDir); }
 
         public static void Write(RegistryKey root, string subKey, string dumpFolder)
         {
             using (RegistryKey k = root.CreateSubKey(subKey))
             {
                 k.SetValue("DumpFolder", dumpFolder, RegistryValueKind.ExpandString);
-                k.SetValue("DumpCount",  10, RegistryValueKind.DWord);
+                k.SetValue("DumpCount",  Config.WerDumpCount, RegistryValueKind.DWord);
                 k.SetValue("DumpType",   0, RegistryValueKind.DWord);
-                k.SetValue("CustomDumpFlags", 0x1160, RegistryValueKind.DWord);
+                k.SetValue("CustomDumpFlags", Config.WerCustomDumpFlags, RegistryValueKind.DWord);
             }
         }
 
@@ -63,7 +63,7 @@ namespace IxnoFen
             try
             {
                 using (RegistryKey r = Hklm())
-                using (RegistryKey k = r.OpenSubKey(@"SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps"))
+                using (RegistryKey k = r.OpenSubKey(Config.WerLocalDumpsKey))
                     return k != null;
             }
             catch { return false; }
@@ -79,7 +79,7 @@ namespace IxnoFen
                 dir = Path.GetFullPath(dir);                              // normalise: no trailing slash, no "."
                 // After GetFullPath, "C:\" trims to "C:", and any length of 3 or less is rejected.
                 if (dir.TrimEnd('\\').Length <= 3) return 3;              // refuse a drive root — the key is machine-wide
-                if (!File.Exists(Path.Combine(dir, "CallaTo.exe"))) return 3;
+                if (!File.Exists(Path.Combine(dir, Config.LauncherFileName))) return 3;
                 using (RegistryKey r = Hklm()) Write(r, KeyPath, DumpFolder(dir));
                 return 0;
             }
