@@ -659,18 +659,18 @@ namespace IxnoFen
             float fs = 18;
             float sp = 6.5f;
             const float maxW = 340;
-            var t = TextFx.Get(text, F.Disp, FontStyle.Regular, fs, sp);
-            var dot = TextFx.Get(".", F.Disp, FontStyle.Regular, fs, sp);
+            var t = TextFx.Get(text, Fonts.Disp, FontStyle.Regular, fs, sp);
+            var dot = TextFx.Get(".", Fonts.Disp, FontStyle.Regular, fs, sp);
             float dW = dot.Width + sp;
             // First the letter spacing is narrowed to a minimum of 2, then the font size down to a
             // minimum of 12, until the text plus three dots fits in 340 px. Longer text can still
             // overflow.
             while (t.Width + (dots ? dW * 3 + sp : 0) > maxW && sp > 2)
-            { sp -= 0.5f; t = TextFx.Get(text, F.Disp, FontStyle.Regular, fs, sp); dW = dot.Width + sp; }
+            { sp -= 0.5f; t = TextFx.Get(text, Fonts.Disp, FontStyle.Regular, fs, sp); dW = dot.Width + sp; }
             while (t.Width + (dots ? dW * 3 + sp : 0) > maxW && fs > 12)
             {
-                fs -= 1; t = TextFx.Get(text, F.Disp, FontStyle.Regular, fs, sp);
-                dot = TextFx.Get(".", F.Disp, FontStyle.Regular, fs, sp); dW = dot.Width + sp;
+                fs -= 1; t = TextFx.Get(text, Fonts.Disp, FontStyle.Regular, fs, sp);
+                dot = TextFx.Get(".", Fonts.Disp, FontStyle.Regular, fs, sp); dW = dot.Width + sp;
             }
             float w = t.Width + (dots ? sp + dW * 3 - sp : 0);
             float x = CX - w / 2f;
@@ -756,31 +756,31 @@ namespace IxnoFen
             Color txt = Color.FromArgb(Gfx.C255(240 * a), 248, 236, 236);
             if (!string.IsNullOrEmpty(right))
             {
-                rightW = Gfx.TextW(g, right, F.Ui11);
-                Gfx.Text(g, right, F.Ui11, txt, x1, y, 2, 0.85f * a);
+                rightW = Gfx.TextW(g, right, Fonts.Ui11);
+                Gfx.Text(g, right, Fonts.Ui11, txt, x1, y, 2, 0.85f * a);
             }
             if (!string.IsNullOrEmpty(left))
             {
                 // The left text is ellipsised to the room left by the right counter, with a 24 px
                 // gap.
-                string s = Gfx.Ellipsize(g, left, F.Ui11, x1 - x0 - rightW - 24, true);
-                Gfx.Text(g, s, F.Ui11, txt, x0, y, 0, 0.85f * a);
+                string s = Gfx.Ellipsize(g, left, Fonts.Ui11, x1 - x0 - rightW - 24, true);
+                Gfx.Text(g, s, Fonts.Ui11, txt, x0, y, 0, 0.85f * a);
             }
         }
 
         // Процент по центру, байты слева от него, скорость справа
         private void DrawPercentRow(Graphics g, int pct, string infoL, string infoR, float a)
         {
-            var t = TextFx.Get(pct.ToString(L.Culture) + "%", F.Disp, FontStyle.Regular, 22, 2.5f);
+            var t = TextFx.Get(pct.ToString(L.Culture) + "%", Fonts.Disp, FontStyle.Regular, 22, 2.5f);
             float x = CX - t.Width / 2f;
             TextFx.Draw(g, t, x, PctY, Color.FromArgb(Gfx.C255(255 * a), 255, 230, 228),
                 Color.FromArgb(Gfx.C255(255 * a), 222, 116, 124), Color.FromArgb(Gfx.C255(70 * a), 220, 24, 36), 2.5f, 0.6f * a);
             Gfx.Ornament(g, x - 6, x + t.Width + 6, PctY, 64f, a);
             Color info = Color.FromArgb(Gfx.C255(225 * a), 214, 190, 190);
             if (!string.IsNullOrEmpty(infoL))
-                Gfx.Text(g, infoL, F.Ui11, info, x - 6 - 9 - 64 - 10, PctY, 2, 0.7f * a);
+                Gfx.Text(g, infoL, Fonts.Ui11, info, x - 6 - 9 - 64 - 10, PctY, 2, 0.7f * a);
             if (!string.IsNullOrEmpty(infoR))
-                Gfx.Text(g, infoR, F.Ui11, info, x + t.Width + 6 + 9 + 64 + 10, PctY, 0, 0.7f * a);
+                Gfx.Text(g, infoR, Fonts.Ui11, info, x + t.Width + 6 + 9 + 64 + 10, PctY, 0, 0.7f * a);
         }
 
         // Панель установщика рисуется в свой битмап, чтобы плавно гаснуть целиком
@@ -818,13 +818,13 @@ namespace IxnoFen
         {
             var P = InstPanel;
             DrawFramePanel(g, P, 10);
-            var title = TextFx.Get(L.Get("inst_title").ToUpper(L.Culture), F.Disp, FontStyle.Regular, 15.5f, 3.5f);
+            var title = TextFx.Get(L.Get("inst_title").ToUpper(L.Culture), Fonts.Disp, FontStyle.Regular, 15.5f, 3.5f);
             float tx = P.X + (P.Width - title.Width) / 2f;
             float ty = P.Y + 21;
             TextFx.Draw(g, title, tx, ty, Color.FromArgb(255, 226, 224), Color.FromArgb(214, 96, 104),
                 Color.FromArgb(70, 220, 24, 36), 2.5f, 0.6f);
             Gfx.Ornament(g, tx - 6, tx + title.Width + 6, ty, 90f, 1f);
-            Gfx.Text(g, L.Get("lbl_install_folder").ToUpper(L.Culture), F.Semi10, Pal.Label, P.X + 24, P.Y + 42, 0, 0.5f);
+            Gfx.Text(g, L.Get("lbl_install_folder").ToUpper(L.Culture), Fonts.Semi10, Palette.Label, P.X + 24, P.Y + 42, 0, 0.5f);
             instPath.Paint(g, this);
             instBrowse.Paint(g, this);
             instDesktop.Paint(g, this);
@@ -834,10 +834,10 @@ namespace IxnoFen
             if (!string.IsNullOrEmpty(InstallError))
             {
                 using (var br = new SolidBrush(Color.FromArgb(255, 128, 128)))
-                    g.DrawString(InstallError, F.Ui10, br, hint);
+                    g.DrawString(InstallError, Fonts.Ui10, br, hint);
             }
             else
-                Gfx.Text(g, L.Get("inst_hint"), F.Ui11, Color.FromArgb(178, 158, 160), hint.X, hint.Y + 8, 0, 0.5f);
+                Gfx.Text(g, L.Get("inst_hint"), Fonts.Ui11, Color.FromArgb(178, 158, 160), hint.X, hint.Y + 8, 0, 0.5f);
         }
 
         private void DrawFramePanel(Graphics g, RectangleF P, float cut)
@@ -983,18 +983,18 @@ namespace IxnoFen
             using (var logo = Icons.DiscordPath(c.X + 16, c.Y + 18, 42))
             using (var lb = new LinearGradientBrush(new RectangleF(c.X + 16, c.Y + 17, 42, 34), Color.FromArgb(150, 160, 235), Color.FromArgb(92, 100, 196), 90f))
                 g.FillPath(lb, logo);
-            Gfx.Text(g, "DISCORD", F.UiBold15, Pal.Silver, c.X + 68, c.Y + 26, 0, 0.6f);
+            Gfx.Text(g, "DISCORD", Fonts.UiBold15, Palette.Silver, c.X + 68, c.Y + 26, 0, 0.6f);
 
             string soon = L.Get("discord_soon").ToUpper(L.Culture);
-            float sw = Gfx.TextW(g, soon, F.Semi10) + 14;
+            float sw = Gfx.TextW(g, soon, Fonts.Semi10) + 14;
             var pill = new RectangleF(c.X + 68, c.Y + 38, sw, 17);
             using (var pp = Gfx.Round(pill, 8.5f))
             {
                 using (var br = new SolidBrush(Color.FromArgb(150, 20, 110, 50))) g.FillPath(br, pp);
                 using (var pen = new Pen(Color.FromArgb(200, 60, 200, 100), 1f)) g.DrawPath(pen, pp);
             }
-            Gfx.Text(g, soon, F.Semi10, Color.FromArgb(170, 255, 190), pill.X + 7, pill.Y + pill.Height / 2f, 0, 0f);
-            Gfx.Text(g, Gfx.Ellipsize(g, L.Get("discord_desc"), F.Ui11, c.Width - 32, false), F.Ui11,
+            Gfx.Text(g, soon, Fonts.Semi10, Color.FromArgb(170, 255, 190), pill.X + 7, pill.Y + pill.Height / 2f, 0, 0f);
+            Gfx.Text(g, Gfx.Ellipsize(g, L.Get("discord_desc"), Fonts.Ui11, c.Width - 32, false), Fonts.Ui11,
                 Color.FromArgb(176, 158, 162), c.X + 16, c.Y + 76, 0, 0.4f);
 
             var btn = new RectangleF(c.X + 16, c.Y + 92, c.Width - 32, 30);
@@ -1005,9 +1005,9 @@ namespace IxnoFen
                 using (var pen = new Pen(Color.FromArgb(150, 160, 255), 1f)) g.DrawPath(pen, bp);
             }
             string label = L.Get("discord_btn");
-            float lw = Gfx.TextW(g, label, F.Semi12);
+            float lw = Gfx.TextW(g, label, Fonts.Semi12);
             float lx = btn.X + (btn.Width - lw) / 2f;
-            Gfx.Text(g, label, F.Semi12, Color.White, lx, btn.Y + btn.Height / 2f, 0, 0f);
+            Gfx.Text(g, label, Fonts.Semi12, Color.White, lx, btn.Y + btn.Height / 2f, 0, 0f);
         }
 
         private void DrawTopArea(Graphics g)
@@ -1022,12 +1022,12 @@ namespace IxnoFen
                     g.FillPath(gb, gp);
                 }
             }
-            var title = TextFx.Get(Config.ServerName.ToUpper(CultureInfo.InvariantCulture), F.Disp, FontStyle.Bold, 24, 3.5f);
+            var title = TextFx.Get(Config.ServerName.ToUpper(CultureInfo.InvariantCulture), Fonts.Disp, FontStyle.Bold, 24, 3.5f);
             float tx = 280, ty = 34;
             TextFx.Draw(g, title, tx, ty, Color.White, Color.FromArgb(186, 170, 172), Color.FromArgb(110, 200, 16, 28), 3f, 0.7f);
 
             string badge = Config.ServerSubtitle.ToUpper(CultureInfo.InvariantCulture);
-            float bw = Gfx.TextW(g, badge, F.Semi10) + 16;
+            float bw = Gfx.TextW(g, badge, Fonts.Semi10) + 16;
             var br0 = new RectangleF(tx + title.Width + 10, ty - 9, bw, 19);
             using (var bp = Gfx.Round(br0, 3))
             {
@@ -1036,16 +1036,16 @@ namespace IxnoFen
                 using (var pen = new Pen(Color.FromArgb(220, 236, 190, 120), 1f))
                     g.DrawPath(pen, bp);
             }
-            Gfx.Text(g, badge, F.Semi10, Color.White, br0.X + 8, br0.Y + br0.Height / 2f, 0, 0.4f);
-            Gfx.Text(g, L.Get("tagline"), F.Ui12, Color.FromArgb(212, 194, 194), tx + 2, ty + 27, 0, 0.8f);
+            Gfx.Text(g, badge, Fonts.Semi10, Color.White, br0.X + 8, br0.Y + br0.Height / 2f, 0, 0.4f);
+            Gfx.Text(g, L.Get("tagline"), Fonts.Ui12, Color.FromArgb(212, 194, 194), tx + 2, ty + 27, 0, 0.8f);
 
             // состояние сервера
             string srv;
             Color sc;
             if (ServerState == 1) { srv = L.Get("srv_online"); sc = Color.FromArgb(62, 220, 128); }
-            else if (ServerState == 2) { srv = L.Get("srv_offline"); sc = Pal.Red; }
+            else if (ServerState == 2) { srv = L.Get("srv_offline"); sc = Palette.Red; }
             else { srv = L.Get("srv_checking"); sc = Color.FromArgb(232, 172, 62); }
-            float sw = Gfx.TextW(g, srv, F.Semi12);
+            float sw = Gfx.TextW(g, srv, Fonts.Semi12);
             // The pill is right-aligned to x=1036 and sized to the text plus 38 px for the dot and
             // padding.
             var sr = new RectangleF(1036 - (sw + 38), 40, sw + 38, 26);
@@ -1063,7 +1063,7 @@ namespace IxnoFen
                 g.FillEllipse(br, dx - 4, dy - 4, 8, 8);
             using (var br = new SolidBrush(Color.FromArgb(160, 255, 255, 255)))
                 g.FillEllipse(br, dx - 2, dy - 3, 3, 3);
-            Gfx.Text(g, srv, F.Semi12, Pal.Silver, sr.X + 28, dy, 0, 0.5f);
+            Gfx.Text(g, srv, Fonts.Semi12, Palette.Silver, sr.X + 28, dy, 0, 0.5f);
         }
 
         private void DrawBottomBar(Graphics g)
@@ -1076,14 +1076,14 @@ namespace IxnoFen
             Gfx.Diamond(g, b.X + b.Width / 2f, b.Y + 0.5f, 3.5f, Color.FromArgb(160, 14, 22), Color.FromArgb(255, 170, 170));
 
             string status;
-            Color clr = Pal.Silver;
+            Color clr = Palette.Silver;
             Color dot = Color.Empty;
             Color errClr = Color.FromArgb(255, 128, 128);
             // A notice overrides the sync status and is always shown in error colours.
             if (!string.IsNullOrEmpty(Notice))
             {
                 status = Notice;
-                clr = errClr; dot = Pal.Red;
+                clr = errClr; dot = Palette.Red;
             }
             else
             {
@@ -1093,14 +1093,14 @@ namespace IxnoFen
                 {
                     case SyncPhase.Done:
                         if (Sync.CanPlay) dot = Color.FromArgb(62, 220, 128);
-                        else { clr = errClr; dot = Pal.Red; }
+                        else { clr = errClr; dot = Palette.Red; }
                         break;
                     case SyncPhase.Offline:
                         if (Sync.CanPlay) { clr = Color.FromArgb(255, 200, 110); dot = Color.FromArgb(232, 172, 62); }
-                        else { clr = errClr; dot = Pal.Red; }
+                        else { clr = errClr; dot = Palette.Red; }
                         break;
                     case SyncPhase.Failed:
-                        clr = errClr; dot = Pal.Red;
+                        clr = errClr; dot = Palette.Red;
                         break;
                 }
             }
@@ -1117,31 +1117,31 @@ namespace IxnoFen
             if (Sync.Phase == SyncPhase.Downloading || Sync.Phase == SyncPhase.Package)
                 bytes = Mb(Sync.BytesDone) + " / " + Mb(Sync.BytesTotal) + "   •   " + Speed(Sync.Speed)
                     + "   •   " + L.Fmt("eta_fmt", Eta(Sync.Eta));
-            float bw = bytes != null ? Gfx.TextW(g, bytes, F.Ui11) + 16 : 0;
+            float bw = bytes != null ? Gfx.TextW(g, bytes, Fonts.Ui11) + 16 : 0;
             // The status text ends at x=742, where the right-aligned byte/speed text begins.
             float room = 742 - x - bw;
             // The display font is used if it fits. Otherwise the smaller UI font is tried, and the
             // text is ellipsised either way.
-            Font font = Gfx.TextW(g, status, F.Disp15) <= room ? F.Disp15 : F.Ui12;
+            Font font = Gfx.TextW(g, status, Fonts.Disp15) <= room ? Fonts.Disp15 : Fonts.Ui12;
             Gfx.Text(g, Gfx.Ellipsize(g, status, font, room, false), font, clr, x, 606, 0, 0.8f);
             if (bytes != null)
-                Gfx.Text(g, bytes, F.Ui11, Color.FromArgb(200, 180, 182), 742, 606, 2, 0.6f);
+                Gfx.Text(g, bytes, Fonts.Ui11, Color.FromArgb(200, 180, 182), 742, 606, 2, 0.6f);
 
             bool moving = Sync.Phase == SyncPhase.Downloading || Sync.Phase == SyncPhase.Package || Sync.Phase == SyncPhase.Extracting;
             Color lbl = Color.FromArgb(178, 140, 142);
-            Gfx.Text(g, L.Get("lbl_file").ToUpper(L.Culture), F.Semi10, lbl, 272, 632, 0, 0f);
+            Gfx.Text(g, L.Get("lbl_file").ToUpper(L.Culture), Fonts.Semi10, lbl, 272, 632, 0, 0f);
             // Verifying and the moving phases show file progress. Done shows a full bar, and every
             // other phase shows an empty one.
             ThinBar(g, new RectangleF(338, 629, 404, 6),
                 (float)(moving ? shownFile : Sync.Phase == SyncPhase.Verifying ? shownFile : Sync.Phase == SyncPhase.Done ? 1 : 0));
-            Gfx.Text(g, L.Get("lbl_total").ToUpper(L.Culture), F.Semi10, lbl, 272, 651, 0, 0f);
+            Gfx.Text(g, L.Get("lbl_total").ToUpper(L.Culture), Fonts.Semi10, lbl, 272, 651, 0, 0f);
             ThinBar(g, new RectangleF(338, 648, 404, 6), (float)shownTotal);
             string files = Sync.FilesTotal > 0
                 ? L.Fmt("files_fmt", Sync.FilesDone.ToString("N0", L.Culture), Sync.FilesTotal.ToString("N0", L.Culture))
                 : "";
-            Gfx.Text(g, files, F.Ui10, Color.FromArgb(170, 150, 152), 742, 672, 2, 0.5f);
-            Gfx.Text(g, L.Get("set_language").ToUpper(L.Culture), F.Semi10, lbl, 762, 607, 0, 0f);
-            Gfx.Text(g, "v" + Config.LauncherVersion, F.Ui10, Color.FromArgb(120, 104, 106), 762, 672, 0, 0f);
+            Gfx.Text(g, files, Fonts.Ui10, Color.FromArgb(170, 150, 152), 742, 672, 2, 0.5f);
+            Gfx.Text(g, L.Get("set_language").ToUpper(L.Culture), Fonts.Semi10, lbl, 762, 607, 0, 0f);
+            Gfx.Text(g, "v" + Config.LauncherVersion, Fonts.Ui10, Color.FromArgb(120, 104, 106), 762, 672, 0, 0f);
         }
 
         // тонкая полоса прогресса с бегущим бликом
@@ -1159,7 +1159,7 @@ namespace IxnoFen
             var f = new RectangleF(r.X, r.Y, Math.Max(r.Height, r.Width * p), r.Height);
             using (var fp = Gfx.Round(f, 3))
             {
-                using (var lb = new LinearGradientBrush(Gfx.Inflate(f, 1, 0), Pal.Deep, Color.FromArgb(240, 44, 52), 0f))
+                using (var lb = new LinearGradientBrush(Gfx.Inflate(f, 1, 0), Palette.Deep, Color.FromArgb(240, 44, 52), 0f))
                     g.FillPath(lb, fp);
                 var st = g.Save();
                 g.SetClip(fp, CombineMode.Intersect);
@@ -1199,38 +1199,38 @@ namespace IxnoFen
                 g.FillRectangle(dim, 0, 0, W, H);
             var P = SetPanel;
             DrawFramePanel(g, P, 12);
-            var title = TextFx.Get(L.Get("settings_title").ToUpper(L.Culture), F.Disp, FontStyle.Regular, 17, 4);
+            var title = TextFx.Get(L.Get("settings_title").ToUpper(L.Culture), Fonts.Disp, FontStyle.Regular, 17, 4);
             float tx = P.X + (P.Width - title.Width) / 2f;
             float ty = P.Y + 28;
             TextFx.Draw(g, title, tx, ty, Color.FromArgb(255, 226, 224), Color.FromArgb(214, 96, 104),
                 Color.FromArgb(70, 220, 24, 36), 2.5f, 0.6f);
             Gfx.Ornament(g, tx - 6, tx + title.Width + 6, ty, 70f, 1f);
             float cx = P.X + 30;
-            Color lbl = Pal.Label;
+            Color lbl = Palette.Label;
             Color hint = Color.FromArgb(166, 148, 150);
-            Gfx.Text(g, L.Get("set_display").ToUpper(L.Culture), F.Semi10, lbl, cx, P.Y + 61, 0, 0.5f);
-            Gfx.Text(g, L.Get("set_resolution").ToUpper(L.Culture), F.Semi10, lbl, resDrop.B.X, P.Y + 61, 0, 0.5f);
+            Gfx.Text(g, L.Get("set_display").ToUpper(L.Culture), Fonts.Semi10, lbl, cx, P.Y + 61, 0, 0.5f);
+            Gfx.Text(g, L.Get("set_resolution").ToUpper(L.Culture), Fonts.Semi10, lbl, resDrop.B.X, P.Y + 61, 0, 0.5f);
             modeDrop.Paint(g, this);
             resDrop.Paint(g, this);
-            Gfx.Text(g, L.Get("set_options").ToUpper(L.Culture), F.Semi10, lbl, cx, P.Y + 128, 0, 0.5f);
-            Gfx.Text(g, L.Get("set_quality").ToUpper(L.Culture), F.Semi10, lbl, qualityDrop.B.X, P.Y + 128, 0, 0.5f);
+            Gfx.Text(g, L.Get("set_options").ToUpper(L.Culture), Fonts.Semi10, lbl, cx, P.Y + 128, 0, 0.5f);
+            Gfx.Text(g, L.Get("set_quality").ToUpper(L.Culture), Fonts.Semi10, lbl, qualityDrop.B.X, P.Y + 128, 0, 0.5f);
             chkSound.Paint(g, this);
             chkMusic.Paint(g, this);
             qualityDrop.Paint(g, this);
-            Gfx.Text(g, L.Get("q_hint"), F.Ui10, hint, qualityDrop.B.X, P.Y + 188, 0, 0.5f);
+            Gfx.Text(g, L.Get("q_hint"), Fonts.Ui10, hint, qualityDrop.B.X, P.Y + 188, 0, 0.5f);
             chkLite.Paint(g, this);
-            Gfx.Text(g, L.Get("lite_hint"), F.Ui10, hint, cx + 26, P.Y + 226, 0, 0.5f);
+            Gfx.Text(g, L.Get("lite_hint"), Fonts.Ui10, hint, cx + 26, P.Y + 226, 0, 0.5f);
             chkLite.Paint(g, this);
-            Gfx.Text(g, L.Get("lite_hint"), F.Ui10, hint, cx + 26, P.Y + 226, 0, 0.5f);
-            Gfx.Text(g, L.Get("set_install_path").ToUpper(L.Culture), F.Semi10, lbl, cx, P.Y + 252, 0, 0.5f);
+            Gfx.Text(g, L.Get("lite_hint"), Fonts.Ui10, hint, cx + 26, P.Y + 226, 0, 0.5f);
+            Gfx.Text(g, L.Get("set_install_path").ToUpper(L.Culture), Fonts.Semi10, lbl, cx, P.Y + 252, 0, 0.5f);
             setPath.Paint(g, this);
             btnVerify.Paint(g, this);
             btnCancel.Paint(g, this);
             btnSave.Paint(g, this);
             setClose.Paint(g, this);
             Gfx.CenterLine(g, P.X + 30, P.Right - 30, P.Y + 380, Color.FromArgb(120, 190, 60, 66), 1f);
-            Gfx.Text(g, L.Get("set_note"), F.Ui10, hint, P.X + P.Width / 2f, P.Y + 396, 1, 0.4f);
-            Gfx.Text(g, "CallaTo v" + Config.LauncherVersion, F.Ui10, Color.FromArgb(112, 98, 100), P.X + P.Width / 2f, P.Y + 414, 1, 0.4f);
+            Gfx.Text(g, L.Get("set_note"), Fonts.Ui10, hint, P.X + P.Width / 2f, P.Y + 396, 1, 0.4f);
+            Gfx.Text(g, "CallaTo v" + Config.LauncherVersion, Fonts.Ui10, Color.FromArgb(112, 98, 100), P.X + P.Width / 2f, P.Y + 414, 1, 0.4f);
         }
     }
 }

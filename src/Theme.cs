@@ -6,7 +6,7 @@ using System.Drawing.Text;
 
 namespace IxnoFen
 {
-    internal static class Pal
+    internal static class Palette
     {
         public static readonly Color Bg = Color.FromArgb(11, 6, 7);      // deep background
         public static readonly Color Deep = Color.FromArgb(139, 13, 20);     // dark red
@@ -17,7 +17,7 @@ namespace IxnoFen
         public static readonly Color Label = Color.FromArgb(196, 146, 148);    // field labels
     }
 
-    internal static class F
+    internal static class Fonts
     {
         /// <summary>
         /// Sizes are in pixels, so they don't follow the DPI setting.

@@ -25,7 +25,7 @@ namespace IxnoFen
                 // The near-opaque dark fill comes first so the border and a top shadow line draw
                 // over it.
                 using (var bg = new SolidBrush(Color.FromArgb(232, 7, 3, 4))) g.FillPath(bg, r);
-                using (var p = new Pen(Gfx.Lerp(Color.FromArgb(92, 30, 34), Pal.Red, h * 0.85f), 1.1f))
+                using (var p = new Pen(Gfx.Lerp(Color.FromArgb(92, 30, 34), Palette.Red, h * 0.85f), 1.1f))
                     g.DrawPath(p, r);
             }
             // A faint dark line just inside the top edge gives the box an inset look; it is kept 4
@@ -35,12 +35,12 @@ namespace IxnoFen
 
             float cy = B.Y + B.Height / 2f;
             Icons.Draw(g, Icons.Folder, B.X + 16, cy, 15f,
-                Gfx.Lerp(Color.FromArgb(200, 92, 98), Pal.Pink, h));
+                Gfx.Lerp(Color.FromArgb(200, 92, 98), Palette.Pink, h));
 
             // The text is shortened to the box width less the 30 px icon gutter and 10 px right
             // margin, so a 300 px box leaves 260 px for the path.
-            string txt = Gfx.EllipsizePath(g, Text(), F.Ui12, B.Width - 40f);
-            Gfx.Text(g, txt, F.Ui12, Gfx.Lerp(Color.FromArgb(226, 216, 216), Color.White, h),
+            string txt = Gfx.EllipsizePath(g, Text(), Fonts.Ui12, B.Width - 40f);
+            Gfx.Text(g, txt, Fonts.Ui12, Gfx.Lerp(Color.FromArgb(226, 216, 216), Color.White, h),
                 B.X + 30, cy);
         }
     }

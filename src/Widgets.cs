@@ -103,7 +103,7 @@ class WinButton : Widget
             {
                 if (IsClose)
                 {
-                    Gfx.Glow(g, p, Pal.Red, 8f, 4, 0.10f * t);
+                    Gfx.Glow(g, p, Palette.Red, 8f, 4, 0.10f * t);
                     using (var br = new SolidBrush(Color.FromArgb(Gfx.C255(200 * t), 196, 22, 32))) g.FillPath(br, p);
                 }
                 else
@@ -151,10 +151,10 @@ class MenuItem : Widget
             using (var bar = new SolidBrush(Color.FromArgb(Gfx.C255(255 * t), 240, 50, 58)))
                 g.FillRectangle(bar, B.X + 0f, B.Y + 5, 3, B.Height - 10);
         }
-        Color c = Gfx.Lerp(Color.FromArgb(196, 70, 76), Pal.Pink, t);
+        Color c = Gfx.Lerp(Color.FromArgb(196, 70, 76), Palette.Pink, t);
         Icons.Draw(g, Icon, B.X + 28, cy, 19f, c);
         string txt = L.Get(Key).ToUpper(L.Culture);
-        SpacedText st = TextFx.Get(txt, F.Disp, FontStyle.Regular, 15f, 1.6f);
+        SpacedText st = TextFx.Get(txt, Fonts.Disp, FontStyle.Regular, 15f, 1.6f);
         TextFx.Draw(g, st, B.X + 52, cy,
             Gfx.Lerp(Color.FromArgb(222, 210, 210), Color.White, t),
             Gfx.Lerp(Color.FromArgb(178, 160, 162), Color.FromArgb(255, 200, 200), t),
@@ -254,13 +254,13 @@ class RedButton : Widget
         //text: clamp width so long labels never overflow
         float maxW = r.Width - (Chevron ? 40 : 22);
         float fsz = FontPx;
-        SpacedText st = TextFx.Get(text, F.Disp, FontStyle.Bold, fsz, 2f);
+        SpacedText st = TextFx.Get(text, Fonts.Disp, FontStyle.Bold, fsz, 2f);
         // First shrinks the single line one pixel at a time, never below 14 px; the spacing
         // argument drops from 2 to 1.5 once shrinking starts.
         while (st.Width > maxW && fsz > 14f)
         {
             fsz -= 1f;
-            st = TextFx.Get(text, F.Disp, FontStyle.Bold, fsz, 1.5f);
+            st = TextFx.Get(text, Fonts.Disp, FontStyle.Bold, fsz, 1.5f);
         }
         Color tc = Enabled ? Color.White : Color.FromArgb(160, 152, 152);
         Color sc = Enabled ? Color.FromArgb(255, 206, 206) : Color.FromArgb(122, 114, 115);
@@ -277,13 +277,13 @@ class RedButton : Widget
             // Wrapped lines start at 80% of FontPx, capped at 17 px (FontPx 20 gives 16), and
             // shrink down to 10 px if the wider line still does not fit.
             float fsz2 = Math.Min(FontPx * 0.8f, 17f);
-            SpacedText s1 = TextFx.Get(l1, F.Disp, FontStyle.Bold, fsz2, 1.5f);
-            SpacedText s2 = TextFx.Get(l2, F.Disp, FontStyle.Bold, fsz2, 1.5f);
+            SpacedText s1 = TextFx.Get(l1, Fonts.Disp, FontStyle.Bold, fsz2, 1.5f);
+            SpacedText s2 = TextFx.Get(l2, Fonts.Disp, FontStyle.Bold, fsz2, 1.5f);
             while (Math.Max(s1.Width, s2.Width) > maxW && fsz2 > 10f)
             {
                 fsz2 -= 1f;
-                s1 = TextFx.Get(l1, F.Disp, FontStyle.Bold, fsz2, 1f);
-                s2 = TextFx.Get(l2, F.Disp, FontStyle.Bold, fsz2, 1f);
+                s1 = TextFx.Get(l1, Fonts.Disp, FontStyle.Bold, fsz2, 1f);
+                s2 = TextFx.Get(l2, Fonts.Disp, FontStyle.Bold, fsz2, 1f);
             }
             // Line centres sit 0.62 of the font size above and below the button middle, e.g. 16 px
             // text gives lines at cy ± 9.92.
@@ -326,15 +326,15 @@ class RedButton : Widget
         float t = Enabled ? HoverT : 0;
         using (GraphicsPath p = Gfx.Round(r, 4))
         {
-            if (t > 0.01f) Gfx.Glow(g, p, Pal.Red, 8f, 4, 0.09f * t);
+            if (t > 0.01f) Gfx.Glow(g, p, Palette.Red, 8f, 4, 0.09f * t);
             using (var b = new LinearGradientBrush(Gfx.Inflate(r, 0, 1),
                 Gfx.Lerp(Color.FromArgb(40, 18, 21), Color.FromArgb(70, 20, 26), t), Color.FromArgb(20, 9, 11), 90f))
                 g.FillPath(b, p);
-            Color border = Enabled ? Gfx.Lerp(Color.FromArgb(118, 22, 28), Pal.Red, t) : Color.FromArgb(70, 56, 58);
+            Color border = Enabled ? Gfx.Lerp(Color.FromArgb(118, 22, 28), Palette.Red, t) : Color.FromArgb(70, 56, 58);
             using (var pen = new Pen(border, 1.2f)) g.DrawPath(pen, p);
         }
         Color tc = Enabled ? Gfx.Lerp(Color.FromArgb(222, 212, 212), Color.White, t) : Color.FromArgb(120, 110, 112);
-        float tw = Gfx.TextW(g, text, F.Semi12);
+        float tw = Gfx.TextW(g, text, Fonts.Semi12);
         // The 22 px icon slot is counted into the centred width so icon and label are centred
         // together.
         float iw = Icon >= 0 ? 22 : 0;
@@ -342,8 +342,8 @@ class RedButton : Widget
         float cy = r.Y + r.Height / 2f;
         if (Icon >= 0)
             Icons.Draw(g, Icon, x0 + 8, cy, 16f,
-                Enabled ? Gfx.Lerp(Color.FromArgb(220, 90, 96), Pal.Pink, t) : tc);
-        Gfx.Text(g, text, F.Semi12, tc, x0 + iw, cy, 0, 0.5f);
+                Enabled ? Gfx.Lerp(Color.FromArgb(220, 90, 96), Palette.Pink, t) : tc);
+        Gfx.Text(g, text, Fonts.Semi12, tc, x0 + iw, cy, 0, 0.5f);
     }
 }
 
@@ -364,9 +364,9 @@ class CheckBox : Widget
         RectangleF box = new RectangleF(B.X + 0.5f, B.Y + (B.Height - 16f) / 2f, 16f, 16f);
         using (GraphicsPath p = Gfx.Round(box, 3))
         {
-            if (t > 0.01f) Gfx.Glow(g, p, Pal.Red, 6f, 3, 0.10f * t);
+            if (t > 0.01f) Gfx.Glow(g, p, Palette.Red, 6f, 3, 0.10f * t);
             using (var b = new SolidBrush(Color.FromArgb(24, 10, 12))) g.FillPath(b, p);
-            using (var pen = new Pen(Gfx.Lerp(Color.FromArgb(132, 34, 40), Pal.Red, t), 1.2f)) g.DrawPath(pen, p);
+            using (var pen = new Pen(Gfx.Lerp(Color.FromArgb(132, 34, 40), Palette.Red, t), 1.2f)) g.DrawPath(pen, p);
         }
         if (Checked)
         {
@@ -381,7 +381,7 @@ class CheckBox : Widget
                 g.DrawLines(pen, new[] { new PointF(cx - 3.6f, cy + 0.2f), new PointF(cx - 1f, cy + 2.8f), new PointF(cx + 3.8f, cy - 2.8f) });
             }
         }
-        Gfx.Text(g, L.Get(Key), F.Ui12, Gfx.Lerp(Color.FromArgb(214, 204, 204), Color.White, t),
+        Gfx.Text(g, L.Get(Key), Fonts.Ui12, Gfx.Lerp(Color.FromArgb(214, 204, 204), Color.White, t),
             box.Right + 10, B.Y + B.Height / 2f, 0, 0.5f);
     }
 }
@@ -434,26 +434,26 @@ class Dropdown : Widget
         float t = Math.Max(HoverT, IsOpen ? 1f : 0f);
         using (GraphicsPath p = Gfx.Round(B, 4))
         {
-            if (t > 0.01f) Gfx.Glow(g, p, Pal.Red, 8f, 4, 0.08f * t);
+            if (t > 0.01f) Gfx.Glow(g, p, Palette.Red, 8f, 4, 0.08f * t);
             using (var b = new LinearGradientBrush(Gfx.Inflate(B, 0, 1),
                 Color.FromArgb(30, 13, 16), Color.FromArgb(15, 7, 8), 90f)) g.FillPath(b, p);
-            using (var pen = new Pen(Gfx.Lerp(Color.FromArgb(118, 22, 28), Pal.Red, t), 1.2f)) g.DrawPath(pen, p);
+            using (var pen = new Pen(Gfx.Lerp(Color.FromArgb(118, 22, 28), Palette.Red, t), 1.2f)) g.DrawPath(pen, p);
         }
         string[] items = Items();
         float cy = B.Y + B.Height / 2f;
         float tx = B.X + 10;
         if (Icon >= 0)
         {
-            Icons.Draw(g, Icon, B.X + 16, cy, 15f, Gfx.Lerp(Color.FromArgb(206, 80, 86), Pal.Pink, t));
+            Icons.Draw(g, Icon, B.X + 16, cy, 15f, Gfx.Lerp(Color.FromArgb(206, 80, 86), Palette.Pink, t));
             tx = B.X + 29;
         }
         // Selected may be out of range when Items() returns a shorter list than before; an empty
         // label is shown instead of throwing.
         string txt = Selected >= 0 && Selected < items.Length ? items[Selected] : "";
-        txt = Gfx.Ellipsize(g, txt, F.Ui12, B.Right - 24 - tx, false);
-        Gfx.Text(g, txt, F.Ui12, Gfx.Lerp(Color.FromArgb(226, 216, 216), Color.White, t), tx, cy, 0, 0.5f);
+        txt = Gfx.Ellipsize(g, txt, Fonts.Ui12, B.Right - 24 - tx, false);
+        Gfx.Text(g, txt, Fonts.Ui12, Gfx.Lerp(Color.FromArgb(226, 216, 216), Color.White, t), tx, cy, 0, 0.5f);
         float ax = B.Right - 13, ay = cy;
-        using (var pen = new Pen(Gfx.Lerp(Color.FromArgb(200, 120, 124), Pal.Pink, t), 1.5f))
+        using (var pen = new Pen(Gfx.Lerp(Color.FromArgb(200, 120, 124), Palette.Pink, t), 1.5f))
         {
             pen.StartCap = pen.EndCap = LineCap.Round;
             // The arrow points up when exactly one of OpenUp and IsOpen holds: a closed
@@ -475,7 +475,7 @@ class Dropdown : Widget
         using (GraphicsPath p = Gfx.Round(r, 4))
         {
             using (var b = new SolidBrush(Color.FromArgb(250, 17, 8, 10))) g.FillPath(b, p);
-            using (var pen = new Pen(Pal.Deep, 1.2f)) g.DrawPath(pen, p);
+            using (var pen = new Pen(Palette.Deep, 1.2f)) g.DrawPath(pen, p);
         }
         for (int i = 0; i < items.Length; i++)
         {
@@ -485,10 +485,10 @@ class Dropdown : Widget
                 using (var b = new LinearGradientBrush(Gfx.Inflate(ir, 1, 0),
                     Color.FromArgb(170, 190, 22, 32), Color.FromArgb(60, 120, 10, 20), 0f)) g.FillPath(b, p);
             bool chosen = i == Selected;
-            Color c = chosen ? Pal.Pink : (i == HoverItem ? Color.White : Color.FromArgb(214, 204, 204));
-            Gfx.Text(g, Gfx.Ellipsize(g, items[i], F.Ui12, ir.Width - 30, false), F.Ui12, c,
+            Color c = chosen ? Palette.Pink : (i == HoverItem ? Color.White : Color.FromArgb(214, 204, 204));
+            Gfx.Text(g, Gfx.Ellipsize(g, items[i], Fonts.Ui12, ir.Width - 30, false), Fonts.Ui12, c,
                 ir.X + 9, ir.Y + ir.Height / 2f, 0, 0.4f);
-            if (chosen) Gfx.Diamond(g, ir.Right - 12, ir.Y + ir.Height / 2f, 3.2f, Pal.Red, Pal.Pink);
+            if (chosen) Gfx.Diamond(g, ir.Right - 12, ir.Y + ir.Height / 2f, 3.2f, Palette.Red, Palette.Pink);
         }
     }
 }

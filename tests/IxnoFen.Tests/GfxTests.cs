@@ -44,12 +44,12 @@ namespace IxnoFen.Tests
             using (var g = Graphics.FromImage(bmp))
             {
                 const string s = @"Data\Local\Por\NpcName(Por).txt downloading";
-                float full = Gfx.TextW(g, s, F.Ui11);
-                Assert.Same(s, Gfx.Ellipsize(g, s, F.Ui11, full + 1, false));
+                float full = Gfx.TextW(g, s, Fonts.Ui11);
+                Assert.Same(s, Gfx.Ellipsize(g, s, Fonts.Ui11, full + 1, false));
                 foreach (float w in new[] { full * 0.8f, full / 3, 12f, 2f })
                 {
-                    string back = Gfx.Ellipsize(g, s, F.Ui11, w, false), front = Gfx.Ellipsize(g, s, F.Ui11, w, true);
-                    Assert.True(Gfx.TextW(g, back, F.Ui11) <= w && Gfx.TextW(g, front, F.Ui11) <= w);
+                    string back = Gfx.Ellipsize(g, s, Fonts.Ui11, w, false), front = Gfx.Ellipsize(g, s, Fonts.Ui11, w, true);
+                    Assert.True(Gfx.TextW(g, back, Fonts.Ui11) <= w && Gfx.TextW(g, front, Fonts.Ui11) <= w);
                     if (w > 20)
                     {
                         Assert.StartsWith("Data", back); Assert.EndsWith("…", back);
@@ -67,11 +67,11 @@ namespace IxnoFen.Tests
             using (var g = Graphics.FromImage(bmp))
             {
                 const string p = @"C:\Program Files (x86)\Some Long Publisher Name\Games\IxnoFen";
-                float room = Gfx.TextW(g, @"C:\…\Games\IxnoFen", F.Ui12) + 1;
-                Assert.Equal(@"C:\…\Games\IxnoFen", Gfx.EllipsizePath(g, p, F.Ui12, room));
-                Assert.Equal(@"C:\…\IxnoFen", Gfx.EllipsizePath(g, p + @"\", F.Ui12, room - 20));
-                string tiny = Gfx.EllipsizePath(g, p, F.Ui12, 30);
-                Assert.True(Gfx.TextW(g, tiny, F.Ui12) <= 30);
+                float room = Gfx.TextW(g, @"C:\…\Games\IxnoFen", Fonts.Ui12) + 1;
+                Assert.Equal(@"C:\…\Games\IxnoFen", Gfx.EllipsizePath(g, p, Fonts.Ui12, room));
+                Assert.Equal(@"C:\…\IxnoFen", Gfx.EllipsizePath(g, p + @"\", Fonts.Ui12, room - 20));
+                string tiny = Gfx.EllipsizePath(g, p, Fonts.Ui12, 30);
+                Assert.True(Gfx.TextW(g, tiny, Fonts.Ui12) <= 30);
                 Assert.StartsWith("…", tiny);
             }
         }
