@@ -73,16 +73,16 @@ namespace IxnoFen {
    }
    // Fields derived from the first lines of the native report never overwrite block values
    for(int j = 0; j < lines.Length && j < 12; j++){
-    string L = lines[j].Trim();
-    if(L.StartsWith("Exe timestamp: ") && !f.ContainsKey("build")) f["build"] = Clean(L.Substring(15));
-    else if(L.StartsWith("Exception: ") && !f.ContainsKey("exception")){
+    string line = lines[j].Trim();
+    if(line.StartsWith("Exe timestamp: ") && !f.ContainsKey("build")) f["build"] = Clean(line.Substring(15));
+    else if(line.StartsWith("Exception: ") && !f.ContainsKey("exception")){
      // Only the first word after the prefix is kept, and it is normalised to one upper-case 0x
      // prefix.
-     string code = L.Substring(11).Split(' ')[0];
+     string code = line.Substring(11).Split(' ')[0];
      if(code.Length > 0) f["exception"] = "0x" + code.ToUpperInvariant().Replace("0X", "");
     }
-    else if(L.StartsWith("Module: ") && !f.ContainsKey("fault_module")){
-     string loc = L.Substring(8);
+    else if(line.StartsWith("Module: ") && !f.ContainsKey("fault_module")){
+     string loc = line.Substring(8);
      // Splits at the last " + " so a path that contains that text still parts from its offset.
      int plus = loc.LastIndexOf(" + ", StringComparison.Ordinal);
      string path = plus > 0 ? loc.Substring(0, plus) : loc;

@@ -214,16 +214,16 @@ namespace IxnoFen
         // exact match, else the largest listed size not exceeding the stored one
         public static int Pick(List<Size> list, int native, int w, int h)
         {
-            int bigger = -1;
+            int largest = -1;
             for (int i = 0; i < list.Count; i++)
             {
                 if (list[i].Width == w && list[i].Height == h) return i;
                 // The list is sorted by width, so the last hit is the widest size within w by h.
                 // Stored 1700x1000 picks 1600x900 from 1280x720, 1600x900 and 1920x1080.
-                if (list[i].Width <= w && list[i].Height <= h) bigger = i; // largest not exceeding
+                if (list[i].Width <= w && list[i].Height <= h) largest = i; // largest not exceeding
             }
             // A stored 0x0 falls back to native, or to the last entry. An empty list gives -1.
-            return bigger < 0 ? (native >= 0 ? native : list.Count - 1) : bigger;
+            return largest < 0 ? (native >= 0 ? native : list.Count - 1) : largest;
         }
     }
 }

@@ -334,9 +334,9 @@ namespace IxnoFen {
       g.InterpolationMode = InterpolationMode.HighQualityBicubic;
       g.PixelOffsetMode = PixelOffsetMode.HighQuality;
       wrapAttr.SetWrapMode(WrapMode.TileFlipXY);
-      RectangleF manifest = new RectangleF(MainOX, MainOY, ArtW * MainS, ArtH * MainS);
+      RectangleF cover = new RectangleF(MainOX, MainOY, ArtW * MainS, ArtH * MainS);
       // Three-point DrawImage maps the art onto the cover-fit rectangle at fractional offsets.
-      g.DrawImage(Source, new PointF[]{ manifest.Location, new PointF(manifest.Right, manifest.Top), new PointF(manifest.Left, manifest.Bottom) }, new RectangleF(0, 0, ArtW, ArtH), GraphicsUnit.Pixel, wrapAttr);
+      g.DrawImage(Source, new PointF[]{ cover.Location, new PointF(cover.Right, cover.Top), new PointF(cover.Left, cover.Bottom) }, new RectangleF(0, 0, ArtW, ArtH), GraphicsUnit.Pixel, wrapAttr);
      }
     mb = Pix.Get(vb);
    }

@@ -373,24 +373,24 @@ namespace IxnoFen
             string idPath = part + ".id";
             // GetFileNameWithoutExtension strips only ".part", so the finished zip sits next to
             // the partial file under the .zip name.
-            string root = Path.Combine(dir, Path.GetFileNameWithoutExtension(Config.PackagePartName));
+            string zip = Path.Combine(dir, Path.GetFileNameWithoutExtension(Config.PackagePartName));
             try
             {
                 // The .id file ties a partial or finished zip to one package hash. When the
                 // manifest points at a different package, both leftovers are discarded so bytes
                 // from two builds are never mixed.
                 if (File.Exists(idPath) && File.ReadAllText(idPath).Trim() != m.PackageSha1)
-                { TryDelete(part); TryDelete(root); }
+                { TryDelete(part); TryDelete(zip); }
             }
             catch { }
             bool verified = false;
-            if (File.Exists(root))
+            if (File.Exists(zip))
             {
                 // A finished zip from an earlier run is reused only if both its size and its SHA-1
                 // match. Otherwise it is deleted and downloaded again.
-                try { verified = new FileInfo(root).Length == m.PackageSize && Hashing.Sha1File(root, null) == m.PackageSha1; }
+                try { verified = new FileInfo(zip).Length == m.PackageSize && Hashing.Sha1File(zip, null) == m.PackageSha1; }
                 catch { verified = false; }
-                if (!verified) TryDelete(root);
+                if (!verified) TryDelete(zip);
             }
 
             long have = File.Exists(part) ? new FileInfo(part).Length : 0;
@@ -418,8 +418,8 @@ namespace IxnoFen
                     string why;
                     if (!DownloadPackage(m, part, out why)) { Note("download failed: " + why + " - falling back to per-file sync"); return; }
                     // Any older zip is removed first, since File.Move will not overwrite it.
-                    TryDelete(root);
-                    File.Move(part, root);
+                    TryDelete(zip);
+                    File.Move(part, zip);
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception e) { Note("download failed: " + e.Message + " - falling back to per-file sync"); return; }
@@ -430,13 +430,13 @@ namespace IxnoFen
                 var wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var f in files) wanted.Add(f.Path);
                 int skipped;
-                int n = ExtractPackage(root, wanted, out skipped);
+                int n = ExtractPackage(zip, wanted, out skipped);
                 lock (lk) { st.UsedPackage = true; st.Extracted = n; }
                 Note("package used: " + n + " files extracted" + (skipped > 0 ? ", " + skipped + " zip entries not in the manifest skipped" : "") + (verified ? " (zip reused)" : ""));
             }
             catch (OperationCanceledException) { canceled = true; throw; }
             catch (Exception e) { Note("extraction failed: " + e.Message + " - falling back to per-file sync"); }
-            finally { if (!canceled) { TryDelete(root); TryDelete(idPath); } }
+            finally { if (!canceled) { TryDelete(zip); TryDelete(idPath); } }
         }
 
         private static long FreeSpace(string path)
