@@ -72,9 +72,9 @@ namespace IxnoFen
             // If the flag is missing, i is -1, so i + 1 is 0 and args[0] gets parsed as the code.
             // The default code is used only when args is empty.
             int i = Array.FindIndex(args, a => a == "--fake-crash");
-            uint code = (uint)(i + 1 < args.Length
+            uint code = i + 1 < args.Length
                 ? uint.Parse(args[i + 1], NumberStyles.HexNumber, CultureInfo.InvariantCulture)
-                : unchecked((uint)-1073740940));
+                : 0xC0000374u;
             // An absent mode means a real fail fast, which is crash path B.
             string mode = i + 2 < args.Length ? args[i + 2] : "failfast";
             string game = Path.GetDirectoryName(Application.ExecutablePath);

@@ -107,8 +107,7 @@ namespace IxnoFen
             // s must not be null here. A frequency of 0 or 1 is shown without Hz.
             if (EnumDisplaySettings(s.DeviceName, ENUM_CURRENT_SETTINGS, ref m) && m.dmPelsWidth > 0)
                 return m.dmPelsWidth + "x" + m.dmPelsHeight + (m.dmDisplayFrequency > 1 ? "@" + m.dmDisplayFrequency + "Hz" : "");
-            Rectangle b = s.Bounds;
-            return b.Width + "x" + s.Bounds.Height;
+            return s.Bounds.Width + "x" + s.Bounds.Height;
         }
 
         private static List<Size> MonitorModes(Screen s)
@@ -183,8 +182,7 @@ namespace IxnoFen
                 {
                     foreach (Size z in WindowSizes)
                         if (!l.Contains(z)) l.Add(z);
-                    Screen s2 = s;
-                    l = l.FindAll(delegate (Size z) { return Fits(s2, n, z); });
+                    l = l.FindAll(delegate (Size z) { return Fits(s, n, z); });
                     // 800x600 is added unchecked when nothing fits.
                     if (l.Count == 0) l.Add(new Size(800, 600));
                 }

@@ -181,7 +181,7 @@ namespace IxnoFen {
     for(int x = L; x < R; x++){
      // Displacement fades to zero over Feather columns at L and R so the strip edges stay joined
      // to the picture.
-     float edge = Math.Min(1f, (float)Math.Min(x - (L) + 1, R - x) / Feather);
+     float edge = Math.Min(1f, (float)Math.Min(x - L + 1, R - x) / Feather);
      float sx = x - dx * edge;
      int x0 = (int)Math.Floor(sx); float fr = sx - x0;
      // Clamping keeps x0 + 1 inside the row; the image must be at least 2 pixels wide.

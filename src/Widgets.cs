@@ -143,13 +143,13 @@ class MenuItem : Widget
         if (t > 0.01f)
         {
             using (var b = new LinearGradientBrush(
-                new RectangleF(B.X, B.Y, B.Width, B.Height),
+                B,
                 Color.FromArgb(Gfx.C255(95 * t), 200, 20, 30), Color.FromArgb(0, 200, 20, 30), 0f))
                 g.FillRectangle(b, B.X, B.Y + 3, B.Width, B.Height - 6);
             using (var blur = new SolidBrush(Color.FromArgb(Gfx.C255(50 * t), 255, 60, 70)))
                 g.FillRectangle(blur, B.X - 2, B.Y + 3, 8, B.Height - 6);
             using (var bar = new SolidBrush(Color.FromArgb(Gfx.C255(255 * t), 240, 50, 58)))
-                g.FillRectangle(bar, B.X + 0f, B.Y + 5, 3, B.Height - 10);
+                g.FillRectangle(bar, B.X, B.Y + 5, 3, B.Height - 10);
         }
         Color c = Gfx.Lerp(Color.FromArgb(196, 70, 76), Palette.Pink, t);
         Icons.Draw(g, Icon, B.X + 28, cy, 19f, c);
