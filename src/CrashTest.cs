@@ -332,11 +332,11 @@ namespace IxnoFen
             {
                 // Uses the UTC date folder. A run that crosses UTC midnight splits its files over
                 // two folders.
-                string room = Path.Combine(serverDir, DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                string[] jsons = Directory.Exists(room) ? Directory.GetFiles(room, "*.json") : new string[0];
-                string[] txts = Directory.Exists(room) ? Directory.GetFiles(room, "*.txt") : new string[0];
-                string[] dmps = Directory.Exists(room) ? Directory.GetFiles(room, "*.dmp") : new string[0];
-                log.AppendLine("server folder " + room + ": " + txts.Length + " txt, "
+                string dayDir = Path.Combine(serverDir, DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                string[] jsons = Directory.Exists(dayDir) ? Directory.GetFiles(dayDir, "*.json") : new string[0];
+                string[] txts = Directory.Exists(dayDir) ? Directory.GetFiles(dayDir, "*.txt") : new string[0];
+                string[] dmps = Directory.Exists(dayDir) ? Directory.GetFiles(dayDir, "*.dmp") : new string[0];
+                log.AppendLine("server folder " + dayDir + ": " + txts.Length + " txt, "
                     + dmps.Length + " dmp, " + jsons.Length + " json");
                 // At least A, B, C and D must have reached the server.
                 Check(txts.Length >= 4 && jsons.Length == txts.Length, "server: every report has its .json");

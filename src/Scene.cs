@@ -404,9 +404,9 @@ namespace IxnoFen
             // verification, before the 0.6 s transition starts. The installer never leaves the
             // intro this way.
             if (View == ViewKind.Intro && Mode == LauncherMode.Launcher
-                && Time >= 3.0 && IsPostVerify(Sync.Phase))
+                && Time >= Config.MinIntroMs / 1000.0 && IsPostVerify(Sync.Phase))
             { View = ViewKind.Transition; transStart = Time; }
-            if (View == ViewKind.Transition && Time - transStart >= 0.6) View = ViewKind.Main;
+            if (View == ViewKind.Transition && Time - transStart >= Config.FadeMs / 1000.0) View = ViewKind.Main;
 
             bool retry = Sync.NeedRetry && !Sync.Running;
             playBtn.TextKey = retry ? "btn_retry" : "btn_play";
@@ -437,7 +437,7 @@ namespace IxnoFen
         }
 
         public void ForceTransition(double progress)
-        { View = ViewKind.Transition; transStart = Time - progress * 0.6; }    // только автотест
+        { View = ViewKind.Transition; transStart = Time - progress * (Config.FadeMs / 1000.0); }    // только автотест
         public void OpenDropdownForTest(bool language)
         { var d = language ? langDrop : resDrop; d.IsOpen = true; openDrop = d; }
         public void ForceLiteForTest(bool on) => instLite.Checked = on;        // только автотест
@@ -449,7 +449,7 @@ namespace IxnoFen
             if (View == ViewKind.Main) { RenderMain(Frame); return; }
 
             // переход: кадр интро наплывает на лаунчер и гаснет
-            float t = Gfx.Clamp01((float)((Time - transStart) / 0.6));
+            float t = Gfx.Clamp01((float)((Time - transStart) / (Config.FadeMs / 1000.0)));
             // Ease-out cubic: z moves fast at first and settles near 1. For example t=0.2 gives
             // z=1-0.8³=0.488.
             float z = 1f - (1f - t) * (1f - t) * (1f - t);
